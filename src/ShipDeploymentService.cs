@@ -130,7 +130,7 @@ namespace PortableShips
         {
             if(!IsHullCollider(ship,hit.collider))return false;
             Transform attached=player.GetAttachPoint();bool supported=ShipOccupancy.SupportedByShip(player,ship);
-            if(ShipOccupancyPolicy.Evaluate(true,attached!=null&&attached.GetComponentInParent<Ship>()==ship,player.GetControlledShip()==ship,player.IsSitting(),player.IsSwimming(),player.GetStandingOnShip()==ship,supported,false)!=ShipOccupancyState.Free)return false;
+            if(ShipOccupancyPolicy.Evaluate(true,attached!=null&&attached.GetComponentInParent<Ship>()==ship,player.GetControlledShip()==ship,player.IsSitting(),player.IsSwimming(),player.GetStandingOnShip()==ship,supported,false)!=ShipOccupancyReason.Clear)return false;
             // Nearly horizontal surfaces such as deck or keel are rejected in ship space.
             if(Mathf.Abs(ship.transform.InverseTransformDirection(hit.normal).y)>.9f)return false;
             Vector3 centre=ship.m_floatCollider?ship.m_floatCollider.transform.TransformPoint(ship.m_floatCollider.center):ship.transform.position;

@@ -128,10 +128,10 @@ internal static class UpgradeTransactionGuards
     /// <summary>
     /// These guards are applied only when the upgrade plugin is loaded.
     /// </summary>
-    [HarmonyPrepare] private static bool Prepare() => Chainloader.PluginInfos.ContainsKey("modauthor.LongshipUpgrades");
+    [HarmonyPrepare] private static bool Prepare() => Chainloader.PluginInfos.ContainsKey("shudnal.LongshipUpgrades");
     private static IEnumerable<MethodBase> TargetMethods()
     {
-        if (!Chainloader.PluginInfos.TryGetValue("modauthor.LongshipUpgrades", out PluginInfo info)) yield break;
+        if (!Chainloader.PluginInfos.TryGetValue("shudnal.LongshipUpgrades", out PluginInfo info)) yield break;
         Assembly assembly = info.Instance.GetType().Assembly;
         foreach (string typeName in new[] { "LongshipUpgrades.LongshipPartController", "LongshipUpgrades.ShipTrophyStand", "LongshipUpgrades.ShipTurret" })
         { Type type = assembly.GetType(typeName); if (type == null) continue; foreach (string m in new[] { "Interact", "UseItem" }) if (AccessTools.Method(type, m) is { } method) yield return method; }
@@ -158,8 +158,8 @@ internal static class UpgradeTransactionGuards
 [HarmonyPatch]
 internal static class RestoredHullInitialization
 {
-    [HarmonyPrepare] private static bool Prepare() => Chainloader.PluginInfos.ContainsKey("modauthor.LongshipUpgrades");
-    private static MethodBase TargetMethod() => AccessTools.Method(Chainloader.PluginInfos["modauthor.LongshipUpgrades"].Instance.GetType().Assembly.GetType("LongshipUpgrades.LongshipCustomizableParts"), "Start");
+    [HarmonyPrepare] private static bool Prepare() => Chainloader.PluginInfos.ContainsKey("shudnal.LongshipUpgrades");
+    private static MethodBase TargetMethod() => AccessTools.Method(Chainloader.PluginInfos["shudnal.LongshipUpgrades"].Instance.GetType().Assembly.GetType("LongshipUpgrades.LongshipCustomizableParts"), "Start");
     private static void Postfix(Component __instance)
     {
         ZNetView view = __instance.GetComponent<ZNetView>();
