@@ -25,8 +25,8 @@ namespace PortableShips.Example
         {
             ConfigFolder = Directory.CreateTempSubdirectory("portableships-host-").FullName;
             Paths.ConfigPath = ConfigFolder;
-            StandInWorld.Start(ConfigFolder);
-            int loaded = Chainloader.PluginInfos.Count;
+            // Plug-ins load at launch, before any world, as the loader does; a plug-in loaded by an earlier start of this
+            // process stays loaded. The world start raises Jotunn's prefab and item events for every loaded plug-in.
             foreach (string name in plugins ?? Array.Empty<string>())
             {
                 Type type = FindPlugin(name);
@@ -34,10 +34,7 @@ namespace PortableShips.Example
                 else Chainloader.Load(type);
             }
             Chainloader.Load(typeof(PortableShipsPlugin));
-            // The world start above raised Jotunn's events before these plug-ins were loaded; plug-ins loaded by an earlier
-            // start of this process have heard them already. Raised again only when a plug-in is new (their handlers
-            // register once), so each plug-in hears them once for this world.
-            if (Chainloader.PluginInfos.Count != loaded) Jotunn.Main.WorldStarted();
+            StandInWorld.Start(ConfigFolder);
             StandInWorld.SpawnPlayer(SpawnPoint);
             Engine.Run(0.1f);
         }

@@ -35,11 +35,11 @@ namespace LongshipUpgrades
             Part(root, "maptable", new Vector3(1.2f, 1.5f, -1f), 0, 0, 0, s_mapTableUpgraded).gameObject.AddComponent<MapTable>();
             Part(root, "storage", new Vector3(-1.2f, 1.5f, -5f), 0, 0, 0, s_containerUpgradedLvl1, s_containerUpgradedLvl2);
             Part(root, "hull", new Vector3(-1.2f, 1.5f, 1f), 0, 0, 0, s_healthUpgraded, s_ashlandsUpgraded);
-            Transform turrets = Part(root, "turrets", new Vector3(0, 1.5f, 3f), s_turretsDisabled, 0, 0, s_turretsUpgraded);
+            Transform turrets = Part(root, "turrets", new Vector3(0, 2.5f, 3f), s_turretsDisabled, 0, 0, s_turretsUpgraded);
             foreach (bool right in new[] { false, true })
             {
                 GameObject turret = new GameObject(right ? "right" : "left"); turret.transform.SetParent(turrets, false);
-                turret.transform.localPosition = new Vector3(right ? 1.2f : -1.2f, 0, 0); turret.AddComponent<ShipTurret>().m_right = right;
+                turret.transform.localPosition = new Vector3(right ? 1.2f : -1.2f, 0, 0); Collide(turret); turret.AddComponent<ShipTurret>().m_right = right;
             }
             Part(root, "head", new Vector3(0, 1.5f, 8.5f), 0, s_headStyle, 4);
             Part(root, "shields", new Vector3(1.2f, 1.5f, 5f), 0, s_shieldsStyle, 4);

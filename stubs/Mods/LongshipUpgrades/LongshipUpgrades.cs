@@ -46,7 +46,7 @@ namespace LongshipUpgrades
             new Terminal.ConsoleCommand("longship_map", "Write your map on the map table of the nearest Longship", args =>
             {
                 LongshipCustomizableParts parts = Nearest(); MapTable table = parts ? parts.GetComponentInChildren<MapTable>() : null;
-                Logger.LogInfo(table && table.OnWrite(Player.m_localPlayer, null) ? "Ship map recorded." : "No Longship map table to write on nearby.");
+                Logger.LogInfo(!table ? "No Longship map table nearby." : table.OnWrite(Player.m_localPlayer, null) ? "Ship map recorded." : "The map table refused.");
             });
         }
 

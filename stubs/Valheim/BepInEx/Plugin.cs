@@ -38,7 +38,7 @@ namespace BepInEx
     public static class Paths
     {
         private static string configPath = Path.Combine(AppContext.BaseDirectory, "BepInEx", "config");
-        public static string ConfigPath { get => configPath; set { configPath = value; Directory.CreateDirectory(value); } }
+        public static string ConfigPath { get { Directory.CreateDirectory(configPath); return configPath; } set => configPath = value; }
     }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour

@@ -1,5 +1,5 @@
 // Stand-in for Unity's Time: simulated time that advances only with Engine frames (never the wall clock); Engine.Reset
-// restarts time at 0 (frameCount and realtimeSinceStartup keep counting).
+// restarts scene time at 0 (unscaledTime, frameCount and realtimeSinceStartup keep counting, as across a scene load).
 namespace UnityEngine
 {
     public static class Time
@@ -15,6 +15,6 @@ namespace UnityEngine
         public static int frameCount { get; private set; }
         public static float timeScale { get => s_scale; set => s_scale = value < 0 ? 0 : value; }
         internal static void Advance() { s_time += Engine.Step * s_scale; s_unscaled += Engine.Step; s_realtime += Engine.Step; frameCount++; }
-        internal static void Restart() { s_time = 0; s_unscaled = 0; s_scale = 1f; }
+        internal static void Restart() { s_time = 0; s_scale = 1f; }
     }
 }

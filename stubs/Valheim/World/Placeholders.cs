@@ -43,7 +43,7 @@ public static partial class StandInWorld
     private static readonly Dictionary<string, string> words = new()
     {
         ["npc_bogwitch"] = "Bog Witch", ["se_cold_name"] = "Cold", ["piece_sign"] = "Sign", ["piece_portal"] = "Portal",
-        ["piece_portal_stone"] = "Stone portal", ["piece_cargocrate"] = "Cargo crate", ["ship_karve"] = "Karve",
+        ["piece_portal_stone"] = "Stone portal", ["piece_cargocrate"] = "Cargo crate", ["piece_chest"] = "Chest", ["ship_karve"] = "Karve",
         ["ship_longship"] = "Longship", ["ship_drakkar"] = "Drakkar",
     };
 
@@ -181,7 +181,6 @@ public static partial class StandInWorld
         GameObject go = Prefab(prefab, "vehicle");
         Net(go);
         var body = go.AddComponent<Rigidbody>();
-        body.mass = health;
         var ship = go.AddComponent<Ship>();
         ship.m_body = body;
         ship.m_ashlandsReady = prefab == "VikingShip_Ashlands";

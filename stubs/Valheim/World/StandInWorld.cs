@@ -1,8 +1,9 @@
 // Stand-in for starting a Valheim world (what the game does when a world loads) and for spawning the local player:
 // Start loads a new empty scene, creates the game's managers, registers the placeholder prefabs in ZNetScene and
-// ObjectDB, lets Jotunn put in the prefabs and items added through it, makes the terrain (land with its top at 32
-// where z < 0, sea floor at 20 where z >= 0, water level 30) and runs one frame so the managers' Start methods run
-// (ZoneSystem.Start among them). SpawnPlayer creates the local player from the "Player" prefab and the main camera.
+// ObjectDB, lets Jotunn put in the prefabs and items added through it and makes the terrain (land with its top at 32
+// where z < 0, sea floor at 20 where z >= 0, water level 30); the managers' Start methods (ZoneSystem.Start among
+// them) run on the next frame. Plug-ins are loaded before (as BepInEx loads them at game start) so their patches on
+// Game.Awake and ZoneSystem.Start apply. SpawnPlayer creates the local player from the "Player" prefab and the camera.
 using System.Collections.Generic;
 using BepInEx;
 using UnityEngine;
@@ -43,7 +44,6 @@ public static partial class StandInWorld
 
         Ground("Terrain_Land", LandHeight, -1);
         Ground("Terrain_SeaFloor", SeaFloor, 1);
-        Engine.RunFrame();
     }
 
     public static Player SpawnPlayer(Vector3 pos)
