@@ -47,6 +47,8 @@ namespace PortableShips.Tests
             Assert.DoesNotContain("Unknown command", output);
             Assert.NotNull(ZNetScene.instance.GetPrefab("PortableShips_DrakkarPortalWood"));
             Assert.NotNull(ZNetScene.instance.GetPrefab("PortableShips_DrakkarPortalStone"));
+            foreach (var (type, method) in new[] { (typeof(Ship), "Start"), (typeof(Character), "Awake"), (typeof(Humanoid), "UseItem"), (typeof(EnvMan), "UpdateWind"), (typeof(Game), "Update"), (typeof(ZoneSystem), "Start"), (typeof(Player), "UpdateTeleport"), (typeof(TeleportWorld), "Teleport"), (typeof(Trader), "GetAvailableItems"), (typeof(StoreGui), "BuySelectedItem") })
+                Assert.Contains(PortableShipsPlugin.Id, HarmonyLib.Harmony.GetPatchInfo(HarmonyLib.AccessTools.Method(type, method)).Owners);
             Assert.Equal(27, AnimalIdentification.Types.Length);
             Assert.All(AnimalIdentification.Types, t => Assert.NotNull(ObjectDB.instance.GetItemPrefab(t.Item)));
             Assert.All(ShipIdentification.Types, t => Assert.NotNull(ObjectDB.instance.GetItemPrefab(t.Item)));
