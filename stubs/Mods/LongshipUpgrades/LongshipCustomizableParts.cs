@@ -87,7 +87,5 @@ namespace LongshipUpgrades
             storage.m_width = baseSize.x + level; storage.m_height = baseSize.y + level;
             if (storage.GetInventory() != null) { storage.GetInventory().m_width = storage.m_width; storage.GetInventory().m_height = storage.m_height; }
         }
-
-        internal bool On(int upgraded, int disabled) => view && view.IsValid() && view.GetZDO().GetBool(upgraded) && (disabled == 0 || !view.GetZDO().GetBool(disabled));
     }
 }

@@ -23,6 +23,9 @@ namespace LongshipUpgrades
         public static ConfigEntry<bool> mapTablesEnabled;
         public static bool ShipMapsEnabled => mapTablesEnabled == null || mapTablesEnabled.Value;
         private static readonly Dictionary<ZDOID, ShipMapDataEntry> maps = new Dictionary<ZDOID, ShipMapDataEntry>();
+        // The store belongs to the world it was written in (ZDO ids start over in the next world).
+        private static ZDOMan world;
+        private static Dictionary<ZDOID, ShipMapDataEntry> Maps { get { if (world != ZDOMan.instance) { maps.Clear(); world = ZDOMan.instance; } return maps; } }
         private static Harmony harmony;
 
         private void Awake()
@@ -98,7 +101,7 @@ namespace LongshipUpgrades
 
         public static bool TryGetShipMapData(ZDOID id, out ShipMapDataEntry entry)
         {
-            if (maps.TryGetValue(id, out entry) && entry.Zdo != null && ZDOMan.instance?.GetZDO(id) == entry.Zdo) return true;
+            if (Maps.TryGetValue(id, out entry) && entry.Zdo != null && ZDOMan.instance?.GetZDO(id) == entry.Zdo) return true;
             entry = null; return false;
         }
 
@@ -108,14 +111,14 @@ namespace LongshipUpgrades
         public static bool SetShipMapData(ZDOID id, int revision, byte[] data)
         {
             if (!ShipMapsEnabled || data == null || data.Length == 0 || revision <= 0 || TryGetShipMapData(id, out ShipMapDataEntry old) && old.Revision > revision) return false;
-            maps[id] = new ShipMapDataEntry { Data = (byte[])data.Clone(), Revision = revision, Zdo = ZDOMan.instance.GetZDO(id) };
+            Maps[id] = new ShipMapDataEntry { Data = (byte[])data.Clone(), Revision = revision, Zdo = ZDOMan.instance.GetZDO(id) };
             return true;
         }
 
         public static void TrackShipZdo(ZDO zdo, bool remove)
         {
-            if (remove) maps.Remove(zdo.m_uid);
-            else if (maps.TryGetValue(zdo.m_uid, out ShipMapDataEntry entry)) entry.Zdo = zdo;
+            if (remove) Maps.Remove(zdo.m_uid);
+            else if (Maps.TryGetValue(zdo.m_uid, out ShipMapDataEntry entry)) entry.Zdo = zdo;
         }
 
         public static void SubmitShipMapDataToServer(ZDO zdo, int revision, byte[] data)

@@ -22,7 +22,6 @@ namespace Monstrum
         };
 
         private void Awake() => PrefabManager.OnVanillaPrefabsAvailable += AddAnimals;
-        private void OnDestroy() => PrefabManager.OnVanillaPrefabsAvailable -= AddAnimals;
         private static void AddAnimals()
         {
             foreach (string[] a in animals) ModAnimals.Add(a[0], a[1], a[2], a[3]);

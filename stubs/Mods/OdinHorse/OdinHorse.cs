@@ -1,6 +1,6 @@
 // Stand-in for the OdinHorse plug-in (Raelaziel.OdinHorse 1.9.1): its coat palette (horseMaterials), its horse and
 // foal (rae_OdinHorse with saddle and saddlebags, rae_Offspring_Normal) added through Jotunn, attaching a cart to a
-// horse (AttachCartTo), and the console command "horse armor|unarmor|wait|coat N|bags [ITEM N|take]|cart" that works the
+// horse (AttachCartTo), and the console command "horse armor|wait|coat N|bags [ITEM N|take]|cart" that works the
 // nearest horse as the player would.
 using System.Collections.Generic;
 using System.Linq;
@@ -22,10 +22,8 @@ namespace OdinHorse
                 foreach ((string coat, Color color) in new[] { ("brown", new Color(0.45f, 0.3f, 0.2f)), ("black", Color.black), ("white", Color.white), ("grey", new Color(0.5f, 0.5f, 0.5f)) })
                     horseMaterials.Add(new Material(Shader.Find("Custom/Creature")) { name = "rae_horse_" + coat, color = color });
             PrefabManager.OnVanillaPrefabsAvailable += AddHorses;
-            new Terminal.ConsoleCommand("horse", "Work the nearest horse: horse armor|unarmor|wait|coat N|bags [ITEM N|take]|cart", args => Logger.LogInfo(Command(args.Args)));
+            new Terminal.ConsoleCommand("horse", "Work the nearest horse: horse armor|wait|coat N|bags [ITEM N|take]|cart", args => Logger.LogInfo(Command(args.Args)));
         }
-
-        private void OnDestroy() => PrefabManager.OnVanillaPrefabsAvailable -= AddHorses;
 
         private static void AddHorses()
         {
@@ -65,7 +63,6 @@ namespace OdinHorse
             switch (args[1])
             {
                 case "armor": view.InvokeRPC("rae_AddArmor"); return "Armor: " + view.GetZDO().GetBool("HaveArmor");
-                case "unarmor": view.InvokeRPC("rae_RemoveArmor"); return "Armor: " + view.GetZDO().GetBool("HaveArmor");
                 case "wait": view.InvokeRPC("rae_ToggleWait"); return "Waiting: " + view.GetZDO().GetBool("IsWaiting");
                 case "coat" when args.Length > 2 && int.TryParse(args[2], out int coat): view.GetZDO().Set("HorseMaterial", coat); return "Coat: " + coat;
                 case "cart":
