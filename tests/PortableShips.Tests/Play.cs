@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using PortableShips.Example;
 using Xunit;
 
@@ -18,6 +20,15 @@ namespace PortableShips.Tests
         internal static string Start() => Capture(() => Host.Start(Plugins));
 
         internal static string Run(params string[] commands) => Capture(() => { foreach (string c in commands) Host.Execute(c); });
+
+        // The plug-in's journal in the host's config folder, as (transaction, phase) pairs in order.
+        internal static List<(string Tx, string Phase)> Journal()
+        {
+            string log = Path.Combine(Host.ConfigFolder, "PortableShips.transactions.log");
+            return File.Exists(log) ? File.ReadAllLines(log).Select(l => l.Split('\t')).Select(f => (f[1], f[2])).ToList() : new();
+        }
+
+        internal static string[] Phases() => Journal().Select(j => j.Phase).ToArray();
 
         internal static string Capture(Action action)
         {

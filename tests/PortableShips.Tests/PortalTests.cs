@@ -17,7 +17,6 @@ namespace PortableShips.Tests
         internal static string[] Tag(float x, string tag) => new[] { $"goto {x} 31 18", $"look {x} 32.5 15", "use", "text " + tag, "wait 3" };
         internal static Ship[] Ships() => UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None).OrderBy(s => s.transform.position.x).ToArray();
         internal static ZDO[] Endpoints() => ZDOMan.instance.GetPortals().Values.SelectMany(v => v).Where(ShipPortalPrefabs.IsPortal).ToArray();
-        internal static string[] Phases() => File.ReadAllLines(Path.Combine(Host.ConfigFolder, "PortableShips.transactions.log")).Select(l => l.Split('\t')[2]).ToArray();
     }
 
     [Collection("host")]
@@ -46,7 +45,7 @@ namespace PortableShips.Tests
             Assert.Equal(ends[1].m_uid, ends[0].GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal));
             Assert.Equal(2, UnityEngine.Object.FindObjectsByType<MobileShipPortal>(FindObjectsSortMode.None).Length);
             Assert.Equal(new[] { "portal-upgrade-intent", "portal-cost-intent", "portal-cost-intent", "portal-cost-intent", "portal-upgrade-commit" },
-                Portals.Phases().Take(5));
+                Play.Phases().Take(5));
             // The second Drakkar sails on: its portal rides along on the deck.
             Ship b = Portals.Ships()[1];
             b.transform.position = new Vector3(45f, 30f, 25f);
@@ -210,19 +209,19 @@ namespace PortableShips.Tests
                 "give FineWood 2", "give Coal 2", "goto -5.7 30 8", "look -5.7 31.3 5.2", "use", "wait 2", "text Sea Wolf", "wait 2");
             ZDO zdo = Portals.Ships().Single().GetComponent<ZNetView>().GetZDO();
             Assert.Equal((true, 1, "Sea Wolf"), (zdo.GetBool("PortableShips.SkidbladnirBoon"), zdo.GetInt("PortableShips.HullReinforcement"), zdo.GetString("PortableShips.ShipName")));
-            int before = Portals.Phases().Length;
+            int before = Play.Phases().Length;
             string output = Play.Run("inventory", "goto 0 32 -1", "look 0 31 3", "destroy", "wait 1", "look 0 31 3.2", "hover", "use");
             Assert.Contains("Inventory: (empty)", output);
             Assert.Empty(Portals.Ships());
             Assert.Contains("Hover: CargoCrate(Clone): Cargo crate", output);
             Assert.Contains("Container: Eitr x20, YggdrasilWood x20, JuteBlue x10, FineWood x22, Coal x2, Bronze x10", output);
             Assert.Equal(new[] { "upgrade-refund-intent", "upgrade-refund-crate" }.Concat(Enumerable.Repeat("upgrade-refund-material", 6)).Append("upgrade-refund-complete"),
-                Portals.Phases().Skip(before));
+                Play.Phases().Skip(before));
             // A ship with no upgrades breaks without a crate.
             Play.Run("spawn Karve 20 30 3 90", "wait 1", "goto 20 32 -1", "look 20 31 3", "destroy", "wait 1");
             Assert.Empty(Portals.Ships());
             Assert.Single(UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None));
-            Assert.Equal(before + 9, Portals.Phases().Length);
+            Assert.Equal(before + 9, Play.Phases().Length);
         }
     }
 }

@@ -19,10 +19,6 @@ namespace PortableShips.Tests
         internal static void StartBoonShip() { Play.Start(); Play.Run(new[] { "spawn VikingShip 0 30 3 90", "wait 1" }.Concat(Boon).Concat(new[] { "goto -7.5 32 -1", "look -7.5 30.8 0.8", "use", "wait 1" }).ToArray()); }
         internal static Ship Find() => UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None).SingleOrDefault();
         internal static ItemDrop.ItemData Packed() => Host.Player.GetInventory().GetAllItems().SingleOrDefault(i => ShipIdentification.FromItem(i) != null);
-        // The journal as (transaction, phase) pairs, in order.
-        internal static List<(string Tx, string Phase)> Journal() => File.Exists(Log) ? File.ReadAllLines(Log).Select(l => l.Split('\t')).Select(f => (f[1], f[2])).ToList() : new();
-        private static string Log => Path.Combine(Host.ConfigFolder, "PortableShips.transactions.log");
-        internal static string[] Phases() => Journal().Select(j => j.Phase).ToArray();
     }
 
     [Collection("host")]
@@ -39,8 +35,8 @@ namespace PortableShips.Tests
             Assert.Contains("Hover: VikingShip(Clone): Longship | [<color=yellow><b>P</b></color>] Shrink", output);
             Assert.Contains("Inventory: (empty)", output);
             Assert.True(SkidbladnirBoon.IsInstalled(Ships.Find().GetComponent<ZNetView>()));
-            Assert.Equal(new[] { "boon-intent", "boon-cost-intent", "boon-cost-intent", "boon-cost-intent", "boon-commit" }, Ships.Phases());
-            Assert.Single(Ships.Journal().Select(j => j.Tx).Distinct());
+            Assert.Equal(new[] { "boon-intent", "boon-cost-intent", "boon-cost-intent", "boon-cost-intent", "boon-commit" }, Play.Phases());
+            Assert.Single(Play.Journal().Select(j => j.Tx).Distinct());
         }
 
         [Fact]
@@ -56,12 +52,12 @@ namespace PortableShips.Tests
             Assert.Contains("<color=yellow>20 Yggdrasil wood</color> | <color=#ff8080>10 Blue jute</color>", output);
             Assert.Contains("[Center] Requires 20 Refined Eitr, 20 Yggdrasil wood and 10 Blue Jute.", output);
             Assert.Contains("Inventory: Eitr x20, YggdrasilWood x20, JuteBlue x5", output);
-            Assert.Empty(Ships.Journal());
+            Assert.Empty(Play.Journal());
             Assert.False(SkidbladnirBoon.IsInstalled(Ships.Find().GetComponent<ZNetView>()));
             // Installed once; a second use on the same spot takes nothing, and a second install is refused outright.
             output = Play.Run("give JuteBlue 5", "use", "wait 1") + Play.Run(Ships.Boon) + Play.Run("use", "wait 1", "inventory");
             Assert.Contains("Inventory: Eitr x20, YggdrasilWood x20, JuteBlue x10", output);
-            Assert.Single(Ships.Phases(), "boon-commit");
+            Assert.Single(Play.Phases(), "boon-commit");
             Assert.StartsWith("Skíðblaðnir's Boon is already installed", Assert.Throws<InvalidOperationException>(() => ShipCast.BeginBoon(Host.Player, Ships.Find())).Message);
         }
     }
@@ -90,7 +86,7 @@ namespace PortableShips.Tests
             Assert.Equal("Packed Longship", item.m_shared.m_name);
             Assert.True(PackedShipPayload.TryRead(item.m_customData, "VikingShip", item.m_stack, out float health, out string error), error);
             Assert.Equal(1f, health);
-            var journal = Ships.Journal().Where(j => j.Tx == item.m_customData[PackedShipKeys.Tx]).Select(j => j.Phase);
+            var journal = Play.Journal().Where(j => j.Tx == item.m_customData[PackedShipKeys.Tx]).Select(j => j.Phase);
             Assert.Equal(new[] { "pack-intent", "cargo-intent", "cargo-dropped", "cargo-intent", "cargo-dropped", "ship-delete-intent", "pack-commit" }, journal);
             Assert.Equal(("7", "ready", "1"), (item.m_customData[PackedShipKeys.Schema], item.m_customData[PackedShipKeys.State], item.m_customData[PackedShipKeys.Boon]));
         }
@@ -125,7 +121,7 @@ namespace PortableShips.Tests
             Assert.Contains("[Center] " + message, output);
             Assert.True(Ships.Find());
             Assert.Null(Ships.Packed());
-            Assert.DoesNotContain("pack-intent", Ships.Phases());
+            Assert.DoesNotContain("pack-intent", Play.Phases());
             Assert.Equal("", view.GetZDO().GetString(PackedShipKeys.Tx));
             if (situation == "reserved") Assert.Contains("[Container] Chest holds 1 stack(s)", Play.Run("wait 8", "look -5 31.5 3", "use"));
         }
@@ -152,7 +148,7 @@ namespace PortableShips.Tests
             Assert.Equal(600f, zdo.GetFloat(ZDOVars.s_health), 2);
             Assert.True(SkidbladnirBoon.IsInstalled(ship.GetComponent<ZNetView>()));
             Assert.Equal("", zdo.GetString(PackedShipKeys.Tx));
-            var deploy = Ships.Journal().SkipWhile(j => j.Phase != "deploy-intent").ToList();
+            var deploy = Play.Journal().SkipWhile(j => j.Phase != "deploy-intent").ToList();
             Assert.Equal(new[] { "deploy-intent", "ship-created", "deploy-commit" }, deploy.Select(j => j.Phase));
             Assert.Single(deploy.Select(j => j.Tx).Distinct());
         }
@@ -174,7 +170,7 @@ namespace PortableShips.Tests
             Assert.Contains("[Center] Summoning cancelled: packed ship is no longer in your inventory.", Play.Capture(() => Host.Player.UseItem(chest, item, false)) + Play.Run("wait 1"));
             Assert.Equal("ready", item.m_customData[PackedShipKeys.State]);
             Assert.Single(UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None));
-            Assert.Empty(Ships.Journal());
+            Assert.Empty(Play.Journal());
         }
     }
 

@@ -22,11 +22,7 @@ namespace PortableShips.Tests
         internal static readonly string[] HullShip = { "spawn VikingShip 0 30 3 90", "wait 1", "goto 2 32 -1", "look 2 31.5 0.8" };
         internal static Ship Ship() => UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None).Single();
         internal static ZDO Zdo() => Ship().GetComponent<ZNetView>().GetZDO();
-        internal static string Phases()
-        {
-            string path = Path.Combine(Host.ConfigFolder, "PortableShips.transactions.log");
-            return File.Exists(path) ? string.Join(" ", File.ReadAllLines(path).Select(l => l.Split('\t')[2])) : "";
-        }
+        internal static string Phases() => string.Join(" ", Play.Phases());
         internal static float Wind() { Vector3 d = EnvMan.instance.GetWindDir(); return (Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg + 360f) % 360f; }
         internal static float Apart(float a, float b) { float d = Math.Abs(a - b) % 360f; return Math.Min(d, 360f - d); }
         internal static float[] Floats(string s) => s.Split(',').Select(x => x == "n" ? float.NaN : x == "i" ? float.PositiveInfinity : float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
