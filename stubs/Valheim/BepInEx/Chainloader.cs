@@ -35,7 +35,7 @@ namespace BepInEx.Bootstrap
                 if (!ManagerObject) { ManagerObject = new GameObject("BepInEx_Manager"); UnityEngine.Object.DontDestroyOnLoad(ManagerObject); }
                 manager = ManagerObject;
             }
-            var info = new PluginInfo { Metadata = meta, Location = pluginType.Assembly.Location };
+            var info = new PluginInfo { Metadata = meta };
             PluginInfos[meta.GUID] = info;
             log.LogInfo($"Loading [{meta.Name} {meta.Version}]");
             try { info.Instance = (BaseUnityPlugin)manager.AddComponent(pluginType); }
@@ -46,7 +46,7 @@ namespace BepInEx.Bootstrap
         public static PluginInfo InfoFor(BaseUnityPlugin plugin)
         {
             BepInPlugin meta = plugin.GetType().GetCustomAttribute<BepInPlugin>();
-            if (!PluginInfos.TryGetValue(meta.GUID, out PluginInfo info)) info = new PluginInfo { Metadata = meta, Location = plugin.GetType().Assembly.Location };
+            if (!PluginInfos.TryGetValue(meta.GUID, out PluginInfo info)) info = new PluginInfo { Metadata = meta };
             info.Instance ??= plugin;
             return info;
         }

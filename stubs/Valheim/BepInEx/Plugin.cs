@@ -31,8 +31,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
-        public override string ToString() => $"{Metadata.Name} {Metadata.Version}";
     }
 
     public static class Paths
@@ -61,6 +59,5 @@ namespace BepInEx.Logging
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

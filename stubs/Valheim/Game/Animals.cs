@@ -2,7 +2,7 @@
 // target; taming), Tameable (tamed state, follow/stay on use, naming through the text dialog, saddles), Procreation
 // (a pregnant tamed animal gives birth when its pregnancy is over), Growup (a young animal grows into its adult
 // prefab), Sadle (riding: control is requested from the owner by RPC; stamina; a rider under deep water is thrown
-// off) and RandomMaterialValues (the seed of an animal's random look, kept in its ZDO).
+// off) and RandomMaterialValues (no placeholder carries it; the type is looked for).
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -209,7 +209,6 @@ public class Sadle : MonoBehaviour, Hoverable, Interactable
     public float GetMaxStamina() => m_maxStamina;
     public bool HaveValidUser() => Player.GetAllPlayers().Any(p => p && p.GetAttachPoint() == Seat);
     public string GetHoverText() => m_tameable && m_tameable.HaveSaddle() ? MessageHud.Localize("Saddle\n[<color=yellow><b>$KEY_Use</b></color>] Ride\n[Alt] Remove saddle") : "";
-    public string GetHoverName() => "Saddle";
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || !m_tameable || !m_tameable.HaveSaddle() || !(user is Player player)) return false;
@@ -249,11 +248,4 @@ public class Sadle : MonoBehaviour, Hoverable, Interactable
     }
 }
 
-public class RandomMaterialValues : MonoBehaviour
-{
-    private void Awake()
-    {
-        ZNetView view = GetComponentInParent<ZNetView>();
-        if (view && view.IsValid() && view.IsOwner() && view.GetZDO().GetInt("RandMatSeed", -1) < 0) view.GetZDO().Set("RandMatSeed", view.GetZDO().m_uid.GetHashCode() & 0x7fffffff);
-    }
-}
+public class RandomMaterialValues : MonoBehaviour { }

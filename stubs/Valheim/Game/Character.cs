@@ -58,7 +58,6 @@ public class Character : MonoBehaviour, Hoverable
     }
 
     public void Damage(float damage) { if (Valid) m_nview.InvokeRPC("RPC_Damage", damage); }
-    public void Heal(float health) { if (Valid) m_nview.InvokeRPC("RPC_Heal", health, true); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Damage(long sender, float damage)
     {

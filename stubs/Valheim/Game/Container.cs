@@ -56,7 +56,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     }
 
     public string GetHoverText() => MessageHud.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] Open");
-    public string GetHoverName() => m_name;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)
@@ -67,8 +66,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         return true;
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-    public void TakeAll(Player player) => m_nview.InvokeRPC("RPC_RequestTakeAll", player.GetPlayerID());
-    public void StackAll(Player player) => m_nview.InvokeRPC("RPC_RequestStack", player.GetPlayerID());
 
     [MethodImpl(MethodImplOptions.NoInlining)] private void RPC_RequestOpen(long uid, long playerID) => Answer(uid, "RPC_OpenResponse");
     [MethodImpl(MethodImplOptions.NoInlining)] private void RPC_RequestStack(long uid, long playerID) => Answer(uid, "RPC_StackResponse");

@@ -21,7 +21,6 @@ public class TextInput : MonoBehaviour
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
     public bool IsVisible() => m_queuedSign != null;
-    public void Hide() => m_queuedSign = null;
     public void RequestText(TextReceiver sign, string topic, int charLimit)
     {
         m_queuedSign = sign;

@@ -3,7 +3,6 @@
 public interface Hoverable
 {
     string GetHoverText();
-    string GetHoverName();
 }
 
 public interface Interactable

@@ -9,12 +9,11 @@ using UnityEngine;
 
 public class Inventory
 {
-    public string m_name;
     public int m_width, m_height;
     public Action m_onChanged;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
-    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_width = w; m_height = h; }
+    public Inventory(string name, Sprite bkg, int w, int h) { m_width = w; m_height = h; }
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;

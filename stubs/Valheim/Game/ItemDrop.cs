@@ -38,7 +38,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             copy.m_customData = new Dictionary<string, string>(m_customData);
             return copy;
         }
-        public Sprite GetIcon() => m_shared.m_icons != null && m_shared.m_icons.Length > 0 ? m_shared.m_icons[0] : null;
     }
 
     public ItemData m_itemData = new ItemData();
@@ -93,7 +92,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     }
 
     public string GetHoverText() => MessageHud.Localize(m_itemData.m_shared.m_name + " x" + m_itemData.m_stack + "\n[<color=yellow><b>$KEY_Use</b></color>] Pick up");
-    public string GetHoverName() => m_itemData.m_shared.m_name;
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || !user || !m_nview || !m_nview.IsValid()) return false;

@@ -30,7 +30,6 @@ public class ObjectDB : MonoBehaviour
 
 public class StatusEffect : UnityEngine.Object
 {
-    public string m_name = "";
     public Sprite m_icon;
     public int NameHash() => name.GetStableHashCode();
 }

@@ -29,7 +29,6 @@ public class ShipControlls : MonoBehaviour, Hoverable, Interactable
     public Ship m_ship;
     private void Awake() { if (!m_ship) m_ship = GetComponentInParent<Ship>(); }
     public string GetHoverText() => MessageHud.Localize("Helm\n[<color=yellow><b>$KEY_Use</b></color>] Steer");
-    public string GetHoverName() => "Helm";
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || !(user is Player player)) return false;
@@ -49,7 +48,6 @@ public class WearNTear : MonoBehaviour
 
     private void Awake() => m_nview = GetComponent<ZNetView>();
     public float GetHealth() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
-    public float GetHealthPercentage() => Mathf.Clamp01(GetHealth() / m_health);
     public void Damage(float damage)
     {
         if (!m_nview || !m_nview.IsValid() || !m_nview.IsOwner()) return;
@@ -68,7 +66,6 @@ public class WearNTear : MonoBehaviour
 
 public class Piece : MonoBehaviour
 {
-    public string m_name = "";
     public Sprite m_icon;
 }
 
@@ -77,7 +74,6 @@ public class MapTable : MonoBehaviour, Hoverable, Interactable
     private ZNetView m_nview;
     private void Awake() => m_nview = GetComponentInParent<ZNetView>();
     public string GetHoverText() => MessageHud.Localize("Map table\n[<color=yellow><b>$KEY_Use</b></color>] Read map\n[Alt] Write map");
-    public string GetHoverName() => "Map table";
     public bool Interact(Humanoid user, bool hold, bool alt) => !hold && (alt ? OnWrite(user, null) : OnRead(user, null));
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     private static ZDO PlayerData(Humanoid user) { ZNetView view = user ? user.GetComponent<ZNetView>() : null; return view && view.IsValid() ? view.GetZDO() : null; }

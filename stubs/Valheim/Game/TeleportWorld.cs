@@ -25,7 +25,6 @@ public class TeleportWorld : MonoBehaviour, Hoverable, Interactable, TextReceive
     public string GetText() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_tag, "") : "";
     public void SetText(string text) { if (m_nview && m_nview.IsValid()) m_nview.InvokeRPC("RPC_SetTag", text); }
     public string GetHoverText() => MessageHud.Localize("Portal \"" + GetText() + "\"" + (TargetFound() ? " (connected)" : "") + "\n[<color=yellow><b>$KEY_Use</b></color>] Set tag");
-    public string GetHoverName() => "Portal";
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid human, bool hold, bool alt)

@@ -11,18 +11,16 @@ public partial class Terminal : MonoBehaviour
 
     public partial class ConsoleEventArgs
     {
-        public string FullLine;
         public string[] Args;
         public int Length => Args.Length;
-        public ConsoleEventArgs(string line) { FullLine = line; Args = line.Split(' ', StringSplitOptions.RemoveEmptyEntries); }
+        public ConsoleEventArgs(string line) { Args = line.Split(' ', StringSplitOptions.RemoveEmptyEntries); }
     }
     public partial class ConsoleCommand
     {
-        public string Command, Description;
         public ConsoleEvent action;
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Command = command; Description = description; this.action = action; commands[command] = this;
+            this.action = action; commands[command] = this;
         }
     }
 

@@ -33,7 +33,6 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
     public List<TradeItem> GetAvailableItems() => new List<TradeItem>(m_items);
 
     public string GetHoverText() => MessageHud.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] Trade");
-    public string GetHoverName() => m_name;
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || user != Player.m_localPlayer || !StoreGui.instance) return false;
@@ -60,14 +59,12 @@ public class StoreGui : MonoBehaviour
         Console.WriteLine("[Store] " + MessageHud.Localize(trader.m_name));
         foreach (Trader.TradeItem item in trader.GetAvailableItems()) Console.WriteLine("[Store]   " + Name(item) + " x" + item.m_stack + ": " + item.m_price + " coins");
     }
-    public void Hide() { m_trader = null; m_selectedItem = null; }
 
     public bool SelectItem(string name)
     {
         m_selectedItem = m_trader ? m_trader.GetAvailableItems().FirstOrDefault(i => Name(i) == name || i.m_name == name || i.m_prefab && i.m_prefab.name == name) : null;
         return m_selectedItem != null;
     }
-    public Trader.TradeItem GetSelectedItem() => m_selectedItem;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void BuySelectedItem()

@@ -36,8 +36,6 @@ public partial class ZDO
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, ZDOID value) { m_zdoids[name.GetStableHashCode()] = value; DataRevision++; }
     public void Set(int hash, float value) { m_floats[hash] = value; DataRevision++; }
     public void Set(int hash, int value) { m_ints[hash] = value; DataRevision++; }
@@ -46,7 +44,6 @@ public partial class ZDO
     public void Set(int hash, bool value) => Set(hash, value ? 1 : 0);
     public void Set(int hash, string value) { m_strings[hash] = value ?? ""; DataRevision++; }
     public void Set(int hash, Vector3 value) { m_vec3s[hash] = value; DataRevision++; }
-    public void Set(int hash, Quaternion value) { m_quats[hash] = value; DataRevision++; }
     public void Set(int hash, byte[] value) { m_bytes[hash] = value; DataRevision++; }
 
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
@@ -55,8 +52,6 @@ public partial class ZDO
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
     public ZDOID GetZDOID(string name) => m_zdoids.TryGetValue(name.GetStableHashCode(), out ZDOID v) ? v : ZDOID.None;
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int v) ? v : defaultValue;
@@ -64,7 +59,6 @@ public partial class ZDO
     public bool GetBool(int hash, bool defaultValue = false) => GetInt(hash, defaultValue ? 1 : 0) != 0;
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vec3s.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue;
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_bytes.TryGetValue(hash, out byte[] v) ? v : defaultValue;
 
     public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target)

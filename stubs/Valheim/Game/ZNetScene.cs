@@ -25,7 +25,6 @@ public partial class ZNetScene : MonoBehaviour
         foreach (GameObject p in m_prefabs) if (p) m_namedPrefabs[p.name.GetStableHashCode()] = p;
         return m_namedPrefabs.TryGetValue(hash, out prefab) ? prefab : null;
     }
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
     public GameObject FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) && view ? view.gameObject : null;
     public GameObject FindInstance(ZDOID id) => FindInstance(ZDOMan.instance?.GetZDO(id));
     public void Destroy(GameObject go)

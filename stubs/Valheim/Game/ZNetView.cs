@@ -74,7 +74,6 @@ public partial class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name] = f;
-    public void Register<T, U, V, W>(string name, Action<long, T, U, V, W> f) => m_functions[name] = f;
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(Everybody, method, parameters);
     public void InvokeRPC(long targetID, string method, params object[] parameters)
     {

@@ -14,24 +14,15 @@ public partial class ZRoutedRpc
     private readonly Dictionary<string, Delegate> m_functions = new();
 
     public ZRoutedRpc() { instance = this; }
-    public void Register(string name, Action<long> f) => m_functions[name] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name] = f;
-    public void Register<T, U, V, W>(string name, Action<long, T, U, V, W> f) => m_functions[name] = f;
 
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(Everybody, methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
         if ((targetPeerID == Everybody || targetPeerID == ZNet.GetUID()) && m_functions.TryGetValue(methodName, out Delegate f))
             RpcDispatch.Call(methodName, f, ZNet.GetUID(), parameters);
-    }
-    public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
-    {
-        if (targetPeerID != Everybody && targetPeerID != ZNet.GetUID() || !ZNetScene.instance) return;
-        GameObject go = ZNetScene.instance.FindInstance(targetZDO);
-        ZNetView view = go ? go.GetComponent<ZNetView>() : null;
-        if (view) view.Deliver(methodName, ZNet.GetUID(), parameters);
     }
 }
 

@@ -16,7 +16,6 @@ public partial class ZoneSystem : MonoBehaviour
         public bool Equals(SectorIndex other) => x == other.x && y == other.y;
         public override bool Equals(object obj) => obj is SectorIndex other && Equals(other);
         public override int GetHashCode() => HashCode.Combine(x, y);
-        public override string ToString() => "(" + x + ", " + y + ")";
     }
 
     private void Awake() => instance = this;

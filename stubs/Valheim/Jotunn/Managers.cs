@@ -71,7 +71,6 @@ namespace Jotunn.Managers
             StandInWorld.Register(customItem.ItemPrefab);
             return true;
         }
-        public CustomItem GetItem(string itemName) => Items.TryGetValue(itemName, out CustomItem item) ? item : null;
     }
 
     public class RenderManager

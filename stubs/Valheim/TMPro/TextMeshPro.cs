@@ -37,15 +37,12 @@ namespace TMPro
         public Mesh mesh;
         public int vertexCount;
         public Vector3[] vertices;
-        public Vector4[] uvs0;
-        public Color32[] colors32;
-        public int[] triangles;
         public Material material;
     }
 
     public partial class TMP_TextInfo
     {
-        public int characterCount, lineCount;
+        public int lineCount;
         public TMP_MeshInfo[] meshInfo = new TMP_MeshInfo[0];
     }
 
@@ -60,15 +57,13 @@ namespace TMPro
         public Color color { get; set; } = Color.white;
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
-        public bool enableWordWrapping { get => textWrappingMode is TextWrappingModes.Normal or TextWrappingModes.PreserveWhitespace; set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; }
+        public bool enableWordWrapping { get => textWrappingMode is TextWrappingModes.Normal or TextWrappingModes.PreserveWhitespace; }
         public TextOverflowModes overflowMode { get; set; } = TextOverflowModes.Overflow;
         public bool enableAutoSizing { get; set; }
         public float characterSpacing { get; set; }
         public bool richText { get; set; } = true;
         public TMP_TextInfo textInfo { get; private set; } = new TMP_TextInfo();
-        public Mesh mesh => m_mesh;
         public RectTransform rectTransform => (RectTransform)transform;
-        public Renderer renderer => GetComponent<Renderer>();
 
         // Inactive or disabled text is not laid out unless ignoreActiveState is set, as in TextMeshPro.
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
@@ -117,8 +112,8 @@ namespace TMPro
             m_mesh.Clear(); m_mesh.SetVertices(vertices); m_mesh.SetUVs(0, uvs);
             m_mesh.colors32 = Enumerable.Repeat((Color32)color, vertices.Count).ToArray(); m_mesh.SetTriangles(triangles, 0);
             if (GetComponent<MeshFilter>() is MeshFilter filter) filter.sharedMesh = m_mesh;
-            var info = new TMP_MeshInfo { mesh = m_mesh, vertexCount = vertices.Count, vertices = vertices.ToArray(), uvs0 = uvs.ToArray(), colors32 = m_mesh.colors32, triangles = triangles.ToArray(), material = font ? font.material : null };
-            textInfo = new TMP_TextInfo { characterCount = font ? source.Length : 0, lineCount = font ? lines.Count : 0, meshInfo = new[] { info } };
+            var info = new TMP_MeshInfo { mesh = m_mesh, vertexCount = vertices.Count, vertices = vertices.ToArray(), material = font ? font.material : null };
+            textInfo = new TMP_TextInfo { lineCount = font ? lines.Count : 0, meshInfo = new[] { info } };
         }
     }
 

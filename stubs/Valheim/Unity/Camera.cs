@@ -8,8 +8,8 @@ namespace UnityEngine
 {
     public partial class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
+        public float fieldOfView { get; } = 60f;
+        public float nearClipPlane { get; } = 0.3f;
         public float aspect => (float)Screen.width / Screen.height;
         public static Camera main
         {

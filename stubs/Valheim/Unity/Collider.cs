@@ -39,8 +39,8 @@ namespace UnityEngine
 
     public partial class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
+        public Vector3 center { get; }
+        public float radius { get; } = 0.5f;
         internal override Bounds LocalBox => new(center, Vector3.one * (radius * 2));
     }
 
@@ -49,7 +49,7 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
+        public int direction { get; } = 1;
         internal override Bounds LocalBox
         {
             get
@@ -70,12 +70,10 @@ namespace UnityEngine
     public partial class Rigidbody : Component
     {
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-        public Vector3 angularVelocity { get; set; }
+        public Vector3 angularVelocity { get; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
-        public Vector3 centerOfMass { get; set; }
+        public Vector3 centerOfMass { get; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }

@@ -11,28 +11,16 @@ namespace UnityEngine
         public static Color white => new(1, 1, 1, 1);
         public static Color black => new(0, 0, 0, 1);
         public static Color clear => new(0, 0, 0, 0);
-        public static Color red => new(1, 0, 0, 1);
-        public static Color green => new(0, 1, 0, 1);
-        public static Color blue => new(0, 0, 1, 1);
-        public static Color yellow => new(1, 0.92156863f, 0.015686275f, 1);
         public static Color gray => new(.5f, .5f, .5f, 1);
         public float maxColorComponent => Math.Max(Math.Max(r, g), b);
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
         public static Color Lerp(Color a, Color b, float t) { t = Math.Clamp(t, 0f, 1f); return a + (b - a) * t; }
         public static Color operator +(Color a, Color b) => new(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
         public static Color operator -(Color a, Color b) => new(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
         public static Color operator *(Color a, Color b) => new(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
         public static Color operator *(Color a, float f) => new(a.r * f, a.g * f, a.b * f, a.a * f);
-        public static Color operator *(float f, Color a) => a * f;
-        public static Color operator /(Color a, float f) => new(a.r / f, a.g / f, a.b / f, a.a / f);
-        public static bool operator ==(Color a, Color b) => a.Equals(b);
-        public static bool operator !=(Color a, Color b) => !a.Equals(b);
-        public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);
-        public static implicit operator Color(Vector4 v) => new(v.x, v.y, v.z, v.w);
         public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
         public override bool Equals(object o) => o is Color c && Equals(c);
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
-        public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
     }
 
     public partial struct Color32
@@ -42,6 +30,5 @@ namespace UnityEngine
         static byte B(float v) => (byte)Math.Round(Math.Clamp(v, 0f, 1f) * 255f);
         public static implicit operator Color32(Color c) => new(B(c.r), B(c.g), B(c.b), B(c.a));
         public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-        public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
     }
 }

@@ -11,24 +11,17 @@ namespace UnityEngine
         internal GameObject m_gameObject;
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject?.transform;
-        public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
         internal override string GetName() => m_gameObject != null ? m_gameObject.name : base.GetName();
         internal override void SetName(string value) { if (m_gameObject != null) m_gameObject.name = value; else base.SetName(value); }
         public bool CompareTag(string t) => m_gameObject.CompareTag(t);
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
-        public Component[] GetComponents(Type type) => m_gameObject.GetComponents(type);
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => m_gameObject.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => m_gameObject.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type type, bool includeInactive = false) => m_gameObject.GetComponentInParent(type, includeInactive);
     }
 
     public partial class Behaviour : Component
@@ -37,7 +30,6 @@ namespace UnityEngine
         public bool enabled
         {
             get => m_enabled;
-            set { if (m_enabled == value) return; m_enabled = value; if (this is MonoBehaviour mb) Engine.EnabledChanged(mb); }
         }
         public bool isActiveAndEnabled => m_enabled && !m_destroyed && m_gameObject != null && m_gameObject.activeInHierarchy;
     }
@@ -53,14 +45,8 @@ namespace UnityEngine
             if (m_destroyed || !m_gameObject.activeInHierarchy) { Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!"); return null; }
             return Engine.StartCoroutine(this, routine);
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) Engine.StopCoroutine(routine); }
-        public void StopCoroutine(IEnumerator routine) { foreach (Coroutine c in m_coroutines.ToArray()) if (c.m_root == routine) Engine.StopCoroutine(c); }
         public void StopAllCoroutines() { foreach (Coroutine c in m_coroutines.ToArray()) Engine.StopCoroutine(c); }
         public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.AddInvoke(this, methodName, time, repeatRate);
-        public void CancelInvoke() => m_invokes.Clear();
-        public void CancelInvoke(string methodName) => m_invokes.RemoveAll(i => i.method == methodName);
-        public bool IsInvoking() => m_invokes.Count > 0;
         public bool IsInvoking(string methodName) => m_invokes.Exists(i => i.method == methodName);
     }
 
@@ -68,13 +54,10 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour m_owner;
-        internal IEnumerator m_root;
         internal readonly Stack<IEnumerator> m_stack = new();
         internal object m_wait;
-        internal double m_resumeAt;
         internal int m_resumeFrame;
         internal bool m_done;
     }
     public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction { internal readonly float m_seconds; public WaitForSeconds(float seconds) => m_seconds = seconds; }
 }

@@ -7,15 +7,13 @@ namespace UnityEngine
     public static class Debug
     {
         private static void Write(object message) { string text = (message?.ToString() ?? "Null").Replace("\r", "").Replace("\n", " | "); lock (Console.Out) Console.WriteLine("[Unity] " + text); }
-        public static void Log(object message) => Write(message);
-        public static void LogWarning(object message) => Write(message);
         public static void LogError(object message) => Write(message);
         public static void LogException(Exception exception) => Write(exception);
     }
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 }

@@ -59,7 +59,6 @@ namespace UnityEngine
             Input.Clear();
             double now = Time.s_time;
             for (int i = 0; i < s_destroys.Count; i++) s_destroys[i] = (s_destroys[i].obj, s_destroys[i].due - now);
-            foreach (Coroutine c in s_coroutines) c.m_resumeAt -= now;
             foreach (MonoBehaviour b in s_behaviours) foreach (PendingInvoke inv in b.m_invokes) inv.due -= now;
             Time.Restart();
         }
@@ -119,11 +118,6 @@ namespace UnityEngine
                 foreach (Component c in go.m_components.ToArray())
                     if (c is MonoBehaviour mb) { Sleep(mb); StopAll(mb); }
         }
-        internal static void EnabledChanged(MonoBehaviour b)
-        {
-            if (b.m_destroyed || !b.m_gameObject.activeInHierarchy) return;
-            if (b.m_enabled) Wake(b); else Sleep(b);
-        }
 
         internal static void ScheduleDestroy(Object obj, float t)
         {
@@ -164,7 +158,7 @@ namespace UnityEngine
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
-            var co = new Coroutine { m_owner = owner, m_root = routine };
+            var co = new Coroutine { m_owner = owner };
             co.m_stack.Push(routine);
             owner.m_coroutines.Add(co); s_coroutines.Add(co);
             Advance(co);
@@ -196,7 +190,6 @@ namespace UnityEngine
                 if (cur is IEnumerator nested) { co.m_stack.Push(nested); continue; }
                 co.m_wait = cur;
                 co.m_resumeFrame = Time.frameCount + (s_phase == 0 || s_phase == 2 ? 0 : 1);
-                if (cur is WaitForSeconds w) co.m_resumeAt = Time.s_time + w.m_seconds;
                 return;
             }
         }
@@ -209,7 +202,6 @@ namespace UnityEngine
                 object w = co.m_wait;
                 if (fixedPhase != w is WaitForFixedUpdate) continue;
                 if (!fixedPhase && Time.frameCount < co.m_resumeFrame) continue;
-                if (w is WaitForSeconds && Time.s_time + 1e-6 < co.m_resumeAt) continue;
                 if (w is Coroutine child && !child.m_done) continue;
                 Advance(co);
             }

@@ -9,10 +9,8 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1, m_Type2;
+        public Type m_Type0;
         public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) => m_Type1 = requiredComponent2;
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2) => m_Type2 = requiredComponent3;
     }
 
     public sealed partial class GameObject : Object
@@ -22,9 +20,7 @@ namespace UnityEngine
         private Transform m_transform;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
-        public GameObject(string name, params Type[] components) : this(name, true) { foreach (Type t in components) AddComponent(t); }
         internal GameObject(string name, bool register)
         {
             this.name = name;
@@ -33,7 +29,6 @@ namespace UnityEngine
             if (register) Engine.Register(this);
         }
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => !m_destroyed && m_activeSelf && (m_transform.m_parent == null || m_transform.m_parent.gameObject.activeInHierarchy);
         public bool CompareTag(string t) => tag == t;
@@ -50,7 +45,7 @@ namespace UnityEngine
         {
             if (typeof(Transform).IsAssignableFrom(type)) return type.IsInstanceOfType(m_transform) ? m_transform : ReplaceTransform(type);
             foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (Type need in new[] { r.m_Type0, r.m_Type1, r.m_Type2 }) if (need != null && GetComponent(need) == null) AddComponent(need);
+                if (r.m_Type0 != null && GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
             var c = (Component)Activator.CreateInstance(type, true);
             c.m_gameObject = this; m_components.Add(c);
             Engine.Added(c);
@@ -71,10 +66,7 @@ namespace UnityEngine
         private static bool Alive(Component c) => !c.m_destroyed;
         public T GetComponent<T>() { foreach (Component c in m_components) if (c is T t && Alive(c)) return t; return default; }
         public Component GetComponent(Type type) { foreach (Component c in m_components) if (type.IsInstanceOfType(c) && Alive(c)) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
         public T[] GetComponents<T>() => m_components.Where(Alive).OfType<T>().ToArray();
-        public Component[] GetComponents(Type type) => m_components.Where(c => Alive(c) && type.IsInstanceOfType(c)).ToArray();
 
         internal IEnumerable<GameObject> SelfAndChildren(bool includeInactive)
         {
@@ -89,16 +81,12 @@ namespace UnityEngine
                 if (includeInactive || t.gameObject.m_activeSelf) yield return t.gameObject;
         }
         private static IEnumerable<T> Each<T>(IEnumerable<GameObject> objects) => objects.SelectMany(g => g.m_components.Where(Alive).OfType<T>());
-        private static IEnumerable<Component> Each(IEnumerable<GameObject> objects, Type type) => objects.SelectMany(g => g.m_components.Where(c => Alive(c) && type.IsInstanceOfType(c)));
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Each<T>(SelfAndChildren(includeInactive)).FirstOrDefault();
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => Each(SelfAndChildren(includeInactive), type).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Each<T>(SelfAndChildren(includeInactive)).ToArray();
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Each(SelfAndChildren(includeInactive), type).ToArray();
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => Each<T>(SelfAndParents(includeInactive)).FirstOrDefault();
-        public Component GetComponentInParent(Type type, bool includeInactive = false) => Each(SelfAndParents(includeInactive), type).FirstOrDefault();
 
     }
 }

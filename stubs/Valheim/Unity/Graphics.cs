@@ -1,5 +1,5 @@
 // Stand-in for Unity's Graphics and Sprite: Blit really copies (and scales) pixels into a RenderTexture by sampling
-// the source texture; a Sprite is a rectangle of a texture with a pivot.
+// the source texture; a Sprite is a rectangle of a texture.
 using System;
 
 namespace UnityEngine
@@ -7,8 +7,6 @@ namespace UnityEngine
     public static partial class Graphics
     {
         public static void Blit(Texture source, RenderTexture dest) => Blit(source, dest, new Vector2(1, 1), Vector2.zero);
-        // With a material, the sampled colour is multiplied by the material's _Color when it has one (as an unlit tint).
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => Copy(source, dest, new Vector2(1, 1), Vector2.zero, mat && mat.HasProperty("_Color") ? mat.color : Color.white);
         // Each destination pixel samples the source at (its uv * scale + offset); the destination is overwritten.
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) => Copy(source, dest, scale, offset, Color.white);
         static void Copy(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset, Color tint)
@@ -27,13 +25,11 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {
             if (!texture) throw new ArgumentNullException(nameof(texture));
             if (rect.x < 0 || rect.y < 0 || rect.xMax > texture.width || rect.yMax > texture.height) throw new ArgumentException($"Sprite rect {rect} lies outside texture '{texture.name}' ({texture.width}x{texture.height}).");
-            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture.name };
+            return new Sprite { texture = texture, rect = rect, name = texture.name };
         }
     }
 }

@@ -2,7 +2,6 @@
 // property values it is given (colour, float, texture by property id), keywords and render queue. Shader.Find keeps
 // one Shader per name. Stored collections are replaced on change, never changed in place (safe for field-wise clones).
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -23,19 +22,12 @@ namespace UnityEngine
     {
         internal Dictionary<int, object> values = new();
         public bool isEmpty => values.Count == 0;
-        public void Clear() => values = new();
         public void SetColor(int id, Color value) => values[id] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetFloat(int id, float value) => values[id] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetTexture(int id, Texture value) => values[id] = value;
         public bool HasColor(int id) => values.TryGetValue(id, out var v) && v is Color;
         public bool HasFloat(int id) => values.TryGetValue(id, out var v) && v is float;
         public Color GetColor(int id) => values.TryGetValue(id, out var v) && v is Color c ? c : default;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public float GetFloat(int id) => values.TryGetValue(id, out var v) && v is float f ? f : 0f;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public Texture GetTexture(int id) => values.TryGetValue(id, out var v) ? v as Texture : null;
     }
 
     public partial class Material : Object
@@ -55,21 +47,14 @@ namespace UnityEngine
         void Set(int id, object value) => values = new(values) { [id] = value };
         public bool HasProperty(int id) => values.ContainsKey(id);
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-        public void SetColor(int id, Color value) => Set(id, value);
         public void SetColor(string name, Color value) => Set(Shader.PropertyToID(name), value);
         public Color GetColor(int id) => values.TryGetValue(id, out var v) && v is Color c ? c : default;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public void SetFloat(int id, float value) => Set(id, value);
         public void SetFloat(string name, float value) => Set(Shader.PropertyToID(name), value);
         public float GetFloat(int id) => values.TryGetValue(id, out var v) && v is float f ? f : 0f;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public void SetTexture(int id, Texture value) => Set(id, value);
         public void SetTexture(string name, Texture value) => Set(Shader.PropertyToID(name), value);
         public Texture GetTexture(int id) => values.TryGetValue(id, out var v) ? v as Texture : null;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public void EnableKeyword(string keyword) => keywords = new(keywords) { keyword };
         public void DisableKeyword(string keyword) { var k = new HashSet<string>(keywords); k.Remove(keyword); keywords = k; }
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-        public string[] shaderKeywords { get => keywords.ToArray(); set => keywords = new(value); }
     }
 }

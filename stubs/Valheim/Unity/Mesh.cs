@@ -14,13 +14,11 @@ namespace UnityEngine
         Color[] m_colors = new Color[0];
         int[][] m_submeshes = { new int[0] };
         Bounds m_bounds;
-        public bool isReadable { get; internal set; } = true;
+        public bool isReadable { get; } = true;
         public int vertexCount => m_vertices.Length;
-        public Bounds bounds { get => m_bounds; set => m_bounds = value; }
+        public Bounds bounds { get => m_bounds; }
         public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set => m_vertices = (Vector3[])value.Clone(); }
-        public Vector3[] normals { get => (Vector3[])m_normals.Clone(); set => m_normals = (Vector3[])value.Clone(); }
         public Vector2[] uv { get => m_uv.Select(u => new Vector2(u.x, u.y)).ToArray(); set => m_uv = value.Select(u => new Vector4(u.x, u.y, 0, 0)).ToArray(); }
-        public Color[] colors { get => (Color[])m_colors.Clone(); set => m_colors = (Color[])value.Clone(); }
         public Color32[] colors32 { get => m_colors.Select(c => (Color32)c).ToArray(); set => m_colors = value.Select(c => (Color)c).ToArray(); }
         public int[] triangles { get => m_submeshes.SelectMany(s => s).ToArray(); set { subMeshCount = 1; SetTriangles(value, 0); } }
         public int subMeshCount
@@ -29,12 +27,10 @@ namespace UnityEngine
             set { var s = new int[Math.Max(value, 0)][]; for (int i = 0; i < s.Length; i++) s[i] = i < m_submeshes.Length ? m_submeshes[i] : new int[0]; m_submeshes = s; }
         }
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) { Channel(channel); uv = uvs.ToArray(); }
         public void SetUVs(int channel, List<Vector4> uvs) { Channel(channel); m_uv = uvs.ToArray(); }
         public void GetUVs(int channel, List<Vector4> uvs) { Channel(channel); uvs.Clear(); uvs.AddRange(m_uv); }
         static void Channel(int channel) { if (channel != 0) throw new NotSupportedException("The stand-in Mesh keeps UV channel 0 only."); }
-        public int[] GetTriangles(int submesh) => (int[])m_submeshes[submesh].Clone();
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh);
         public void SetTriangles(int[] triangles, int submesh)
         {

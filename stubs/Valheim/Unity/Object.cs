@@ -60,14 +60,7 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, default, default, true);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, true, position, rotation, true);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, true, position, rotation, true);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, default, default, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, false, default, default, worldPositionStays);
-        public static Object Instantiate(Object original) => Clone(original, null, false, default, default, true);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, true, position, rotation, true);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Clone(original, parent, true, position, rotation, true);
-        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, default, default, false);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Clone(original, parent, false, default, default, instantiateInWorldSpace);
 
         private static Object Clone(Object original, Transform parent, bool posed, Vector3 position, Quaternion rotation, bool worldStays)
         {

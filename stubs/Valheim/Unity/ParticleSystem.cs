@@ -1,6 +1,6 @@
 // Stand-in for Unity's ParticleSystem: nothing is simulated or drawn; the system keeps its main and emission settings
 // (the module structs write through to it, as in Unity), its play state on the simulated clock, and a particle count
-// raised by bursts (on Play) and Emit, bounded by maxParticles and cleared by Clear/StopEmittingAndClear.
+// raised by bursts (on Play) and Emit, bounded by maxParticles and cleared by StopEmittingAndClear.
 using System;
 
 namespace UnityEngine
@@ -20,7 +20,6 @@ namespace UnityEngine
             public float constantMin, constantMax;
             public MinMaxCurve(float constant) { constantMin = constantMax = constant; }
             public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; }
-            public float constant { get => constantMax; set => constantMin = constantMax = value; }
             public static implicit operator MinMaxCurve(float constant) => new(constant);
         }
         public struct Burst
@@ -43,18 +42,13 @@ namespace UnityEngine
         public struct EmissionModule
         {
             readonly ParticleSystem s; internal EmissionModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.m_emissionEnabled; set => s.m_emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => s.m_rateOverTime; set => s.m_rateOverTime = value; }
-            public int burstCount => s.m_bursts.Length;
             public void SetBursts(Burst[] bursts) => s.m_bursts = (Burst[])bursts.Clone();
-            public Burst GetBurst(int index) => s.m_bursts[index];
         }
         public MainModule main => new(this);
         public EmissionModule emission => new(this);
-        public int particleCount => m_particleCount;
         // Playing lasts its duration plus the longest particle lifetime unless it loops.
         public bool isPlaying => m_playing && (m_loop || Time.time < m_playStarted + m_startDelay.constantMax + m_duration + m_startLifetime.constantMax);
-        public bool isEmitting => m_playing && (m_loop || Time.time < m_playStarted + m_startDelay.constantMax + m_duration);
         ParticleSystem[] Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
         public void Play(bool withChildren = true)
         {
@@ -67,7 +61,6 @@ namespace UnityEngine
         }
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         { foreach (var p in Systems(withChildren)) { p.m_playing = false; if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) p.m_particleCount = 0; } }
-        public void Clear(bool withChildren = true) { foreach (var p in Systems(withChildren)) p.m_particleCount = 0; }
         public void Emit(int count) => m_particleCount = Math.Clamp(m_particleCount + Math.Max(count, 0), 0, m_maxParticles);
     }
 }

@@ -15,8 +15,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider ? collider.transform : null;
-        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
     }
 
     public partial struct LayerMask
@@ -27,18 +25,14 @@ namespace UnityEngine
             string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "effect", "character", "piece", "terrain", "item", "ghost", "character_trigger", "static_solid", "piece_nonsolid", "character_ghost", "hitbox", "skybox", "Default_small", "WaterVolume", "weapon", "blocker", "pathblocker", "viewblock", "character_net", "character_noenv", "vehicle", "smoke", "", "" };
             Array.Copy(names, s_names, 32);
         }
-        public int value { get; set; }
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new() { value = v };
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(s_names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] : "";
         public static int GetMask(params string[] layerNames) { int m = 0; foreach (string n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
     }
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = ~(1 << 2), AllLayers = -1, IgnoreRaycastLayer = 1 << 2;
-        public static bool queriesHitTriggers { get; set; } = true;
+        public const int DefaultRaycastLayers = ~(1 << 2), AllLayers = -1;
+        public static bool queriesHitTriggers { get; } = true;
         private static readonly HashSet<(Collider, Collider)> s_ignored = new();
 
         private static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
@@ -100,16 +94,7 @@ namespace UnityEngine
 
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastAll(origin, direction, 0, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastAll(ray.origin, ray.direction, 0, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            RaycastHit[] hits = RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
-            hitInfo = hits.Length > 0 ? hits[0] : default; return hits.Length > 0;
-        }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastAll(ray.origin, ray.direction, radius, maxDistance, layerMask, queryTriggerInteraction);
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastAll(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction);
 
         // Distance from the segment a-b to a collider's box, measured in world space (convex along the segment,
         // so a ternary search finds the nearest point).
@@ -123,7 +108,6 @@ namespace UnityEngine
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Candidates(layerMask, queryTriggerInteraction).Where(c => SegmentDistance(c, point0, point1) <= radius).ToArray();
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => OverlapCapsule(start, end, radius, layerMask, queryTriggerInteraction).Length > 0;
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => OverlapCapsule(position, position, radius, layerMask, queryTriggerInteraction);
 
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
         {

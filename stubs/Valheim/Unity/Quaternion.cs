@@ -1,7 +1,6 @@
 // Stand-in for Unity's Quaternion: rotations as unit quaternions; Euler angles in degrees applied Z, then X, then Y
 // (as Unity does), == compares by dot product as Unity does.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
@@ -23,13 +22,10 @@ namespace UnityEngine
                        (xy + wz) * v.x + (1 - (xx + zz)) * v.y + (yz - wx) * v.z,
                        (xz - wy) * v.x + (yz + wx) * v.y + (1 - (xx + yy)) * v.z);
         }
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
         public static Quaternion Inverse(Quaternion q) { float n = Dot(q, q); return n < 1e-12f ? identity : new(-q.x / n, -q.y / n, -q.z / n, q.w / n); }
         public static Quaternion Normalize(Quaternion q) { float m = MathF.Sqrt(Dot(q, q)); return m < 1e-6f ? identity : new(q.x / m, q.y / m, q.z / m, q.w / m); }
         public Quaternion normalized => Normalize(this);
-        public void Normalize() => this = Normalize(this);
         public static Quaternion AngleAxis(float angle, Vector3 axis)
         {
             axis = axis.normalized; if (axis.sqrMagnitude == 0) return identity;
@@ -50,7 +46,6 @@ namespace UnityEngine
                 else { ay = MathF.Atan2(-m20, m00); az = 0; }
                 return new(Wrap(ax * Mathf.Rad2Deg), Wrap(ay * Mathf.Rad2Deg), Wrap(az * Mathf.Rad2Deg));
             }
-            set => this = Euler(value);
         }
         private static float Wrap(float a) { a %= 360f; if (a < 0) a += 360f; return a >= 359.9999f ? 0 : a; }
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
@@ -87,6 +82,5 @@ namespace UnityEngine
         public bool Equals(Quaternion o) => x == o.x && y == o.y && z == o.z && w == o.w;
         public override bool Equals(object o) => o is Quaternion q && Equals(q);
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-        public override string ToString() => "(" + x.ToString("F5", CultureInfo.InvariantCulture) + ", " + y.ToString("F5", CultureInfo.InvariantCulture) + ", " + z.ToString("F5", CultureInfo.InvariantCulture) + ", " + w.ToString("F5", CultureInfo.InvariantCulture) + ")";
     }
 }

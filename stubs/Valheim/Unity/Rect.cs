@@ -5,11 +5,8 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public float xMin => x;
-        public float yMin => y;
         public float xMax => x + width;
         public float yMax => y + height;
-        public Vector2 size => new(width, height);
         public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
     }
 }

@@ -17,6 +17,6 @@ namespace UnityEngine
 
     public static partial class SystemInfo
     {
-        public static Rendering.GraphicsDeviceType graphicsDeviceType { get; set; } = Rendering.GraphicsDeviceType.Vulkan;
+        public static Rendering.GraphicsDeviceType graphicsDeviceType { get; } = Rendering.GraphicsDeviceType.Vulkan;
     }
 }

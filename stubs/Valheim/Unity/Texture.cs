@@ -38,29 +38,23 @@ namespace UnityEngine
 
     public partial class Texture2D : Texture
     {
-        public TextureFormat format { get; }
         public bool isReadable { get; private set; } = true;
-        public int mipmapCount { get; }
         static Texture2D white;
         public static Texture2D whiteTexture => white ? white : (white = new Texture2D(4, 4) { name = "UnityWhite" });
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            Resize(width, height); format = textureFormat; mipmapCount = mipChain ? 1 + (int)Math.Log2(Math.Max(width, height)) : 1;
+            Resize(width, height);
             Array.Fill(pixels, Color.white);
         }
         void Readable() { if (!isReadable) throw new InvalidOperationException($"Texture '{name}' is not readable."); }
         public Color GetPixel(int x, int y) { Readable(); return Texel(x, y); }
-        public Color GetPixelBilinear(float u, float v) { Readable(); return Sample(u, v); }
         public Color[] GetPixels() { Readable(); return (Color[])pixels.Clone(); }
-        public Color32[] GetPixels32() { Readable(); return Array.ConvertAll(pixels, c => (Color32)c); }
-        public void SetPixel(int x, int y, Color color) { Readable(); if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
         public void SetPixels(Color[] colors)
         {
             Readable(); if (colors.Length != pixels.Length) throw new ArgumentException($"SetPixels on '{name}': {colors.Length} colours for {pixels.Length} pixels.");
             pixels = (Color[])colors.Clone();
         }
-        public void SetPixels32(Color32[] colors) => SetPixels(Array.ConvertAll(colors, c => (Color)c));
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { Readable(); if (makeNoLongerReadable) isReadable = false; }
         // Copies a rectangle of RenderTexture.active (pixel coordinates from its bottom-left) into this texture at destX, destY.
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)

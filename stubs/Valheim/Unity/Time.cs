@@ -9,11 +9,8 @@ namespace UnityEngine
         public static float time => (float)s_time;
         public static float deltaTime => Engine.Step * s_scale;
         public static float unscaledTime => (float)s_unscaled;
-        public static float fixedDeltaTime => Engine.Step;
-        public static float fixedTime => (float)s_time;
         public static float realtimeSinceStartup => (float)s_realtime;
         public static int frameCount { get; private set; }
-        public static float timeScale { get => s_scale; set => s_scale = value < 0 ? 0 : value; }
         internal static void Advance() { s_time += Engine.Step * s_scale; s_unscaled += Engine.Step; s_realtime += Engine.Step; frameCount++; }
         internal static void Restart() { s_time = 0; s_scale = 1f; }
     }

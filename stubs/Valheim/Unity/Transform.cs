@@ -16,7 +16,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
         public Quaternion localRotation { get => m_localRotation; set => m_localRotation = Quaternion.Normalize(value); }
         public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
-        public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => m_localRotation = Quaternion.Euler(value); }
         public Vector3 position
         {
             get => m_parent == null ? m_localPosition : m_parent.TransformPoint(m_localPosition);
@@ -27,7 +26,6 @@ namespace UnityEngine
             get => m_parent == null ? m_localRotation : m_parent.rotation * m_localRotation;
             set => m_localRotation = Quaternion.Normalize(m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value);
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
@@ -38,15 +36,11 @@ namespace UnityEngine
         public Vector3 InverseTransformPoint(Vector3 p) { Vector3 l = m_parent == null ? p : m_parent.InverseTransformPoint(p); return Divide(Quaternion.Inverse(m_localRotation) * (l - m_localPosition), m_localScale); }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) { Vector3 l = m_localRotation * Vector3.Scale(m_localScale, v); return m_parent == null ? l : m_parent.TransformVector(l); }
         public Vector3 InverseTransformVector(Vector3 v) { Vector3 l = m_parent == null ? v : m_parent.InverseTransformVector(v); return Divide(Quaternion.Inverse(m_localRotation) * l, m_localScale); }
         private static Vector3 Divide(Vector3 v, Vector3 s) => new(s.x != 0 ? v.x / s.x : 0, s.y != 0 ? v.y / s.y : 0, s.z != 0 ? v.z / s.z : 0);
 
-        public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
-        public void LookAt(Vector3 target, Vector3 worldUp) { Vector3 d = target - position; if (d.sqrMagnitude > 0) rotation = Quaternion.LookRotation(d, worldUp); }
 
-        public Transform parent { get => m_parent; set => SetParent(value, true); }
-        public void SetParent(Transform p) => SetParent(p, true);
+        public Transform parent { get => m_parent; }
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == this || (p != null && p.IsChildOf(this))) return;
@@ -67,7 +61,6 @@ namespace UnityEngine
             m_localScale = Divide(ws, ps);
         }
         public Transform root { get { Transform t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
-        public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
         public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.m_parent) if (t == p) return true; return false; }
         public Transform Find(string n)

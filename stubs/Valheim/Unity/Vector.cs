@@ -19,19 +19,15 @@ namespace UnityEngine
         public static Vector3 right => new(1, 0, 0);
         public static Vector3 forward => new(0, 0, 1);
         public static Vector3 back => new(0, 0, -1);
-        public static Vector3 positiveInfinity => new(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
         public static Vector3 negativeInfinity => new(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => MathF.Sqrt(sqrMagnitude);
         public Vector3 normalized => Normalize(this);
-        public void Normalize() => this = Normalize(this);
-        public void Set(float nx, float ny, float nz) { x = nx; y = ny; z = nz; }
         public static Vector3 Normalize(Vector3 v) { float m = v.magnitude; return m > 1e-5f ? v / m : zero; }
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-        public void Scale(Vector3 s) { x *= s.x; y *= s.y; z *= s.z; }
         public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
         public static Vector3 Min(Vector3 a, Vector3 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
@@ -45,8 +41,6 @@ namespace UnityEngine
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
         public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-        public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-        public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
         public bool Equals(Vector3 o) => x == o.x && y == o.y && z == o.z;
         public override bool Equals(object o) => o is Vector3 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y, z);
@@ -58,50 +52,21 @@ namespace UnityEngine
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
-        public float this[int i] { get => i == 0 ? x : i == 1 ? y : throw new IndexOutOfRangeException(); set { if (i == 0) x = value; else if (i == 1) y = value; else throw new IndexOutOfRangeException(); } }
         public static Vector2 zero => new(0, 0);
-        public static Vector2 one => new(1, 1);
-        public float sqrMagnitude => x * x + y * y;
-        public float magnitude => MathF.Sqrt(sqrMagnitude);
-        public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
-        public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
-        public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
-        public static Vector2 operator /(Vector2 a, Vector2 b) => new(a.x / b.x, a.y / b.y);
-        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public bool Equals(Vector2 o) => x == o.x && y == o.y;
         public override bool Equals(object o) => o is Vector2 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y);
-        public override string ToString() => "(" + x.ToString("F2", CultureInfo.InvariantCulture) + ", " + y.ToString("F2", CultureInfo.InvariantCulture) + ")";
     }
 
     public partial struct Vector4 : IEquatable<Vector4>
     {
         public float x, y, z, w;
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public Vector4(float x, float y, float z) : this(x, y, z, 0) { }
-        public float this[int i] { get => i == 0 ? x : i == 1 ? y : i == 2 ? z : i == 3 ? w : throw new IndexOutOfRangeException(); set { if (i == 0) x = value; else if (i == 1) y = value; else if (i == 2) z = value; else if (i == 3) w = value; else throw new IndexOutOfRangeException(); } }
-        public float sqrMagnitude => x * x + y * y + z * z + w * w;
-        public float magnitude => MathF.Sqrt(sqrMagnitude);
-        public static Vector4 operator +(Vector4 a, Vector4 b) => new(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
-        public static Vector4 operator -(Vector4 a, Vector4 b) => new(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-        public static Vector4 operator *(Vector4 a, float d) => new(a.x * d, a.y * d, a.z * d, a.w * d);
-        public static Vector4 operator *(float d, Vector4 a) => a * d;
-        public static Vector4 operator /(Vector4 a, float d) => new(a.x / d, a.y / d, a.z / d, a.w / d);
-        public static bool operator ==(Vector4 a, Vector4 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
-        public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
-        public static implicit operator Vector4(Vector3 v) => new(v.x, v.y, v.z, 0);
-        public static implicit operator Vector3(Vector4 v) => new(v.x, v.y, v.z);
-        public static implicit operator Vector4(Vector2 v) => new(v.x, v.y, 0, 0);
-        public static implicit operator Vector2(Vector4 v) => new(v.x, v.y);
         public bool Equals(Vector4 o) => x == o.x && y == o.y && z == o.z && w == o.w;
         public override bool Equals(object o) => o is Vector4 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-        public override string ToString() => "(" + x.ToString("F2", CultureInfo.InvariantCulture) + ", " + y.ToString("F2", CultureInfo.InvariantCulture) + ", " + z.ToString("F2", CultureInfo.InvariantCulture) + ", " + w.ToString("F2", CultureInfo.InvariantCulture) + ")";
     }
 }

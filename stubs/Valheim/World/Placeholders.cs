@@ -31,10 +31,6 @@ public static partial class StandInWorld
         ("Asksvin_hatchling", "Asksvin hatchling", .4f, .8f, 50, null, "Asksvin", null),
         ("Moose", "Moose", 1f, 2.5f, 300, "Moose_calf", null, "SaddleMoose"), ("Moose_calf", "Moose calf", .5f, 1.2f, 60, null, "Moose", null),
     };
-    private static readonly Dictionary<string, string> trophies = new()
-    {
-        ["Boar"] = "TrophyBoar", ["Wolf"] = "TrophyWolf", ["Lox"] = "TrophyLox", ["Hen"] = "ChickenEgg", ["Asksvin"] = "TrophyAsksvin", ["Moose"] = "TrophyMoose",
-    };
     // prefab, name, health, half width, half length, container width and height
     private static readonly (string Prefab, string Name, float Health, float HalfWidth, float HalfLength, int Width, int Height)[] ships =
     {
@@ -188,7 +184,6 @@ public static partial class StandInWorld
         wear.m_health = health;
         wear.m_ashDamageResist = ship.m_ashlandsReady;
         var piece = go.AddComponent<Piece>();
-        piece.m_name = "$ship_" + name.ToLowerInvariant();
         piece.m_icon = Icon(prefab);
         // Hull body up to the deck (top at local y 1) and two side rails up to 2.2 (the water line is at 0); layer vehicle.
         Solid(Child(go, "ship/colliders/hull"), new Vector3(2 * w, 2f, 2 * l), Vector3.zero, "vehicle");
@@ -286,7 +281,7 @@ public static partial class StandInWorld
     {
         GameObject go = Prefab("sign", "piece");
         Net(go);
-        go.AddComponent<Piece>().m_name = "$piece_sign";
+        go.AddComponent<Piece>();
         go.AddComponent<WearNTear>().m_health = 100;
         GameObject board = Child(go, "New/sign");
         Show(board, new Vector3(1.2f, .6f, .05f), new Vector3(0, 1f, 0), Mat("sign_wood", new Color(.55f, .4f, .25f)));
@@ -299,7 +294,7 @@ public static partial class StandInWorld
     {
         GameObject go = Prefab(prefab, "piece");
         Net(go);
-        go.AddComponent<Piece>().m_name = name;
+        go.AddComponent<Piece>();
         go.AddComponent<WearNTear>().m_health = health;
         GameObject model = Child(go, "model");
         Show(model, size, new Vector3(0, size.y / 2, 0), Mat(prefab, new Color(.55f, .4f, .25f)));
@@ -310,7 +305,7 @@ public static partial class StandInWorld
     {
         GameObject go = Prefab(prefab, "piece");
         Net(go);
-        go.AddComponent<Piece>().m_name = name;
+        go.AddComponent<Piece>();
         go.AddComponent<WearNTear>().m_health = stone ? 1000 : 400;
         GameObject model = Child(go, "model");
         var arch = Show(model, new Vector3(2.2f, 3f, .5f), new Vector3(0, 1.5f, 0), Mat(prefab, stone ? Color.gray : new Color(.55f, .4f, .25f)));
@@ -358,7 +353,7 @@ public static partial class StandInWorld
         go.AddComponent<TimedDestruction>().m_timeout = 2f;
     }
 
-    private static StatusEffect ColdEffect() => new StatusEffect { name = "Cold", m_name = "$se_cold_name", m_icon = Icon("Cold") };
+    private static StatusEffect ColdEffect() => new StatusEffect { name = "Cold", m_icon = Icon("Cold") };
 }
 
 // Stand-in for the game's TimedDestruction: removes a spawned effect object after m_timeout seconds.

@@ -10,7 +10,7 @@ using UnityEngine;
 
 public static partial class StandInWorld
 {
-    public const float WaterLevel = 30f, LandHeight = 32f, SeaFloor = 20f;
+    public const float LandHeight = 32f, SeaFloor = 20f;
     public static int Starts { get; private set; }
     public static GameObject PrefabRoot { get; private set; }
     private static readonly Dictionary<string, GameObject> vanilla = new();
