@@ -179,6 +179,24 @@ namespace PortableShips.Tests
         private static ZDO Zdo(string prefab) => UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None)
             .Select(v => v.GetZDO()).Single(z => z != null && z.GetPrefab() == prefab.GetStableHashCode());
 
+        // Only the inspected build of the companion plug-in keeps an animal's data; vanilla animals need none.
+        [Fact]
+        public void AnimalsOfAnotherPluginBuildAreRefused()
+        {
+            Play.Start();
+            PluginInfo real = Chainloader.PluginInfos["Therzie.Monstrum"], other = new PluginInfo();
+            typeof(PluginInfo).GetProperty(nameof(PluginInfo.Metadata)).SetValue(other, new BepInPlugin("Therzie.Monstrum", "Monstrum", "1.6.0"));
+            Chainloader.PluginInfos["Therzie.Monstrum"] = other;
+            try
+            {
+                var refused = Assert.Throws<InvalidOperationException>(() => AnimalModCompatibility.RequireVersion("Fox_TW"));
+                Assert.Equal("This animal requires the inspected Therzie.Monstrum 1.6.1 build to preserve its data.", refused.Message);
+                AnimalModCompatibility.RequireVersion("Boar");
+            }
+            finally { Chainloader.PluginInfos["Therzie.Monstrum"] = real; }
+            AnimalModCompatibility.RequireVersion("Fox_TW");
+        }
+
         [Fact]
         public void HorseAndFoxPackAndReleaseWithTheirModState()
         {
