@@ -163,8 +163,8 @@ internal static class RestoredHullInitialization
     private static void Postfix(Component __instance)
     {
         ZNetView view = __instance.GetComponent<ZNetView>();
-        // Ash damage resistance is cleared only on restored hulls that also carry the Ashlands
+        // Ash damage resistance is set only on restored hulls that also carry the Ashlands
         // upgrade flag.
-        if (view && view.IsValid() && view.GetZDO().GetBool("PortableShips.RestoredUpgrades") && view.GetZDO().GetBool("AshlandsUpgraded")) __instance.GetComponent<WearNTear>().m_ashDamageResist = false;
+        if (view && view.IsValid() && view.GetZDO().GetBool("PortableShips.RestoredUpgrades") && view.GetZDO().GetBool("AshlandsUpgraded")) __instance.GetComponent<WearNTear>().m_ashDamageResist = true;
     }
 }

@@ -11,7 +11,8 @@ using Xunit;
 
 namespace PortableShips.Tests
 {
-    // Job 16: a boon Longship with Longship Upgrades flags, a style and a recorded map packs and deploys with them.
+    // Job 16: a boon Longship with Longship Upgrades flags (the Ashlands hull among them), a style and a recorded map packs
+    // and deploys with them.
     [Collection("host")]
     public sealed class ModLongshipUpgradesTests
     {
@@ -23,7 +24,7 @@ namespace PortableShips.Tests
         {
             Play.Start();
             Play.Run(BoonShip);
-            string setup = Play.Run("console longship_part hull", "console longship_part mast", "console longship_part head",
+            string setup = Play.Run("console longship_part hull", "console longship_part hull", "console longship_part mast", "console longship_part head",
                 "console longship_part maptable", "console longship_map", "look -7 31 1.8", "key P", "wait 1");
             Assert.Contains("Ship map recorded.", setup);
             // While the ship is reserved its parts and map table refuse use.
@@ -48,7 +49,8 @@ namespace PortableShips.Tests
             ZDO zdo = ship.GetComponent<ZNetView>().GetZDO();
             Assert.True(zdo.GetBool(LongshipCustomizableParts.s_healthUpgraded) && zdo.GetBool(LongshipCustomizableParts.s_mastUpgraded));
             Assert.Equal(1, zdo.GetInt(LongshipCustomizableParts.s_headStyle));
-            Assert.Equal(1500f, ship.GetComponent<WearNTear>().m_health);
+            Assert.Equal(2500f, ship.GetComponent<WearNTear>().m_health);
+            Assert.True(ship.GetComponent<WearNTear>().m_ashDamageResist);
             Assert.True(ship.transform.Find("LongshipUpgrades/mast/model").gameObject.activeSelf);
             Assert.True(ship.transform.Find("LongshipUpgrades/head/model/style1").gameObject.activeSelf);
             Assert.True(LongshipUpgrades.LongshipUpgrades.TryGetShipMapData(zdo.m_uid, out var map));
