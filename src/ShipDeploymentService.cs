@@ -147,7 +147,7 @@ namespace PortableShips
             Transform hull=ship.transform.Find("ship/colliders"),small=ship.transform.Find("ship/smallboat_colliders"),current=collider.transform;
             // The main hull counts except the mast, stairs, platforms and barricade branches;
             // every small-boat collider counts.
-            return hull&&current.IsChildOf(hull)&&!InBranch(current,hull,"mast")&&!InBranch(current,hull,"mastbox_collider")&&!InBranch(current,hull,"Stairs")&&!InBranch(current,hull,"platformL")&&!InBranch(current,hull,"platformR")&&!InBranch(current,hull,"BarricadeL")||small&&current.IsChildOf(small);
+            return hull&&current.IsChildOf(hull)&&!InBranch(current,hull,"mast")&&!InBranch(current,hull,"mastbox_collider")&&!InBranch(current,hull,"Stairs")&&!InBranch(current,hull,"platformL")&&!InBranch(current,hull,"platformR")&&!InBranch(current,hull,"BarricadeL")&&!InBranch(current,hull,"BarricadeR")||small&&current.IsChildOf(small);
         }
         private static bool InBranch(Transform target,Transform root,string prefix)
         {for(Transform node=target;node&&node!=root;node=node.parent)if(node.name.StartsWith(prefix,System.StringComparison.Ordinal))return true;return false;}
