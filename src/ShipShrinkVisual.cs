@@ -42,6 +42,12 @@ namespace PortableShips
                         // native spawn logic.
                         UnityEngine.Object.DestroyImmediate(script);
                     }
+                    foreach (ParticleSystem nested in clone.GetComponentsInChildren<ParticleSystem>(true))
+                    {
+                        // Nested systems get their own copy from the outer loop, so they are
+                        // removed here rather than copied twice.
+                        if (nested && nested.gameObject != clone) UnityEngine.Object.DestroyImmediate(nested.gameObject);
+                    }
                     // Keeps each system's offset and rotation relative to the source root.
                     clone.transform.localPosition = source.transform.InverseTransformPoint(system.transform.position);
                     clone.transform.localRotation = Quaternion.Inverse(source.transform.rotation) * system.transform.rotation;
