@@ -40,13 +40,13 @@ namespace PortableShips
             InputAndFeedback.Require(liquid < -9999 || hit.point.y >= liquid + .05f, "Choose dry ground or a deck above the water.");
             Vector3 flatLook = Vector3.ProjectOnPlane(player.GetLookDir(), Vector3.up);
             Quaternion rotation = flatLook.sqrMagnitude > .001f ? Quaternion.LookRotation(flatLook.normalized, Vector3.up) : player.transform.rotation;
-            CapsuleCollider cc = prefab.GetComponent<CapsuleCollider>();
+            CapsuleCollider capsule = prefab.GetComponent<CapsuleCollider>();
             Vector3 localScale = new(state.ScaleX, state.ScaleY, state.ScaleZ);
-            InputAndFeedback.Require(AnimalCapsuleShape.TryCreate(cc.radius, cc.height, cc.direction, cc.center.y,
+            InputAndFeedback.Require(AnimalCapsuleShape.TryCreate(capsule.radius, capsule.height, capsule.direction, capsule.center.y,
                 state.ScaleX, state.ScaleY, state.ScaleZ, out AnimalCapsuleShape shape), "Animal collision shape is unsupported; packed item unchanged.");
             float radius = shape.Radius, effectiveHalf = shape.HalfSegment;
-            Vector3 axis = rotation * (cc.direction == 0 ? Vector3.right : cc.direction == 1 ? Vector3.up : Vector3.forward);
-            Vector3 localCenter = Vector3.Scale(cc.center, localScale);
+            Vector3 axis = rotation * (capsule.direction == 0 ? Vector3.right : capsule.direction == 1 ? Vector3.up : Vector3.forward);
+            Vector3 localCenter = Vector3.Scale(capsule.center, localScale);
             Vector3 rootPosition = hit.point + Vector3.up * shape.RootHeight;
             Vector3 center = rootPosition + rotation * localCenter;
             // Radius shrinks to 98% so merely touching the ground or deck doesn't count as

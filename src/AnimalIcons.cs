@@ -20,8 +20,7 @@ namespace PortableShips
             if (!prefabReference) prefabReference = PrefabManager.Instance.GetPrefab("TrophyBoar");
             if (!prefabReference) return null;
             // Use the current source trophy item's shared icon rather than a distributed asset-bundle reference.
-            Sprite trophy = prefabReference.GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0];
-            return trophy;
+            return prefabReference.GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0];
         }
         internal static void Refresh()
         {

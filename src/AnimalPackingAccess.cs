@@ -8,14 +8,14 @@ internal sealed class AnimalPackingAccess : MonoBehaviour {
  internal string Rejection=""; private string requested="";
  internal void Initialize(Character target){ actor=target; view=target.GetComponent<ZNetView>();
   view.Register<string>(RequestRpc,Request); view.Register<string,string>(ReplyRpc,Reply);
-  ZDO vars=view.GetZDO(); Vector3 scale=vars.GetVec3("PortableShips.AnimalScale",Vector3.zero);
+  ZDO zdo=view.GetZDO(); Vector3 scale=zdo.GetVec3("PortableShips.AnimalScale",Vector3.zero);
   // A stored scale is applied only when every axis lies between 0.05 and 20; the zero default
   // fails this, so unscaled animals keep their prefab scale.
   if(AnimalRules.Number(scale.x,0.05f,20)&&AnimalRules.Number(scale.y,0.05f,20)&&AnimalRules.Number(scale.z,0.05f,20)) actor.transform.localScale=scale;
   PackedAnimalState saved;
   // The saved tint is reapplied for 2 seconds after spawn, since other components may reset
   // renderer properties during the first frames.
-  if(PackedAnimalState.TryDecode(vars.GetString("PortableShips.AnimalAppearance",""),AnimalIdentification.FromCharacter(target).Prefab,out saved)){appearance=saved;appearanceUntil=Time.unscaledTime+2;}
+  if(PackedAnimalState.TryDecode(zdo.GetString("PortableShips.AnimalAppearance",""),AnimalIdentification.FromCharacter(target).Prefab,out saved)){appearance=saved;appearanceUntil=Time.unscaledTime+2;}
  }
  /// <summary>
  /// Reapplies at most every 0.15 seconds; a failure drops the appearance so the error is logged
@@ -145,7 +145,7 @@ internal static class AnimalPackingService {
  }
 }
 internal static class AnimalAppearance {
- private static readonly int[] Floats={Shader.PropertyToID("_Hue"),Shader.PropertyToID("_Saturation"),Shader.PropertyToID("_Value")};
+ private static readonly int[] FloatIds={Shader.PropertyToID("_Hue"),Shader.PropertyToID("_Saturation"),Shader.PropertyToID("_Value")};
  private static readonly int ColorId=Shader.PropertyToID("_Color");
  private static readonly int SkinId=Shader.PropertyToID("_SkinColor");
  /// <summary>
@@ -157,7 +157,7 @@ internal static class AnimalAppearance {
    for(int m=0;m<materials.Length;m++){Material material=materials[m];if(!material)continue;MaterialPropertyBlock block=new MaterialPropertyBlock();renderers[r].GetPropertyBlock(block,m);AnimalTint tint=new AnimalTint{Renderer=r,Material=m};
     // Flags bits 0 to 2 mark which of hue, saturation and value were captured; a value in the
     // property block wins over the material default.
-    for(int i=0;i<Floats.Length;i++)if(material.HasProperty(Floats[i])){tint.Flags|=1<<i;tint.Values[i]=block.HasFloat(Floats[i])?block.GetFloat(Floats[i]):material.GetFloat(Floats[i]);}
+    for(int i=0;i<FloatIds.Length;i++)if(material.HasProperty(FloatIds[i])){tint.Flags|=1<<i;tint.Values[i]=block.HasFloat(FloatIds[i])?block.GetFloat(FloatIds[i]):material.GetFloat(FloatIds[i]);}
     // Colors use flag bits 8 and 16 and four slots each: _Color at Values 3 to 6, _SkinColor at 7
     // to 10.
     foreach(var color in new[]{new{Id=ColorId,Bit=8,Offset=3},new{Id=SkinId,Bit=16,Offset=7}})if(material.HasProperty(color.Id)){tint.Flags|=color.Bit;Color value=block.HasColor(color.Id)?block.GetColor(color.Id):material.GetColor(color.Id);tint.Values[color.Offset]=value.r;tint.Values[color.Offset+1]=value.g; tint.Values[color.Offset+2]=value.b; tint.Values[color.Offset+3]=value.a;}
@@ -168,7 +168,7 @@ internal static class AnimalAppearance {
  /// index outside the current layout throws, which LateUpdate catches.
  /// </summary>
  internal static void Apply(Character actor,PackedAnimalState state){ if(actor.GetLevel()!=state.Level) return; SkinnedMeshRenderer[]renderers=actor.GetComponentsInChildren<SkinnedMeshRenderer>(true);foreach(var tint in state.Tints){InputAndFeedback.Require(tint.Renderer<renderers.Length&&tint.Material<renderers[tint.Renderer].sharedMaterials.Length,"Animal appearance layout changed. Check the journal.");SkinnedMeshRenderer renderer=renderers[tint.Renderer];MaterialPropertyBlock block=new MaterialPropertyBlock();renderer.GetPropertyBlock(block,tint.Material);
-  for(int i=0;i<Floats.Length;i++)if((tint.Flags&(1<<i))!=0)block.SetFloat(Floats[i],tint.Values[i]);
+  for(int i=0;i<FloatIds.Length;i++)if((tint.Flags&(1<<i))!=0)block.SetFloat(FloatIds[i],tint.Values[i]);
   foreach(var color in new[]{new{Id=ColorId,Bit=8,Offset=3},new{Id=SkinId,Bit=16,Offset=7}})if((tint.Flags&color.Bit)!=0)block.SetColor(color.Id,new Color(tint.Values[color.Offset],tint.Values[color.Offset+1],tint.Values[color.Offset+2],tint.Values[color.Offset+3]));
   renderer.SetPropertyBlock(block,tint.Material);
  }

@@ -93,7 +93,7 @@ internal sealed class BoonRuneVisual : MonoBehaviour
     {
         hit = default; if (!ship.m_shipControlls || !ship.m_shipControlls.m_attachPoint) return false;
         Vector3 center = ship.transform.InverseTransformPoint(ship.m_shipControlls.m_attachPoint.position);
-        using HullSurface store = new(ship); Collider[] hull = store.Colliders;
+        using HullSurface surface = new(ship); Collider[] hull = surface.Colliders;
         // Scans downward from 2.2 above the helm to 0.25 below it in steps of 0.08, at several
         // fore and aft offsets. Rays start 30 units out to the side and aim inward. A hit counts
         // only if its normal faces outward on that side (dot above 0.3), lies near the helm and
@@ -187,7 +187,7 @@ internal sealed class BoonRuneVisual : MonoBehaviour
     private void OnDestroy() { Clear(); }
     private void Build(Ship ship, RaycastHit anchor, Material material)
     {
-        using HullSurface store = new(ship); Collider[] hull = store.Colliders;
+        using HullSurface surface = new(ship); Collider[] hull = surface.Colliders;
         if (!Project(ship, anchor, hull, out Vector3[] vertices, out Vector2[] uv, out int[] indices)) return;
         Mesh mesh = new() { name = "PortableShips.SkidbladnirRunes", vertices = vertices, uv = uv, triangles = indices };
         mesh.RecalculateNormals(); mesh.RecalculateBounds(); meshes.Add(mesh);

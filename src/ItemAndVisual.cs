@@ -34,18 +34,18 @@ internal static class PackedShipItem
                 InputAndFeedback.Require(piece && piece.m_icon, "Native ship build icon unavailable: " + type.Prefab);
                 var item = new CustomItem(type.Item, "Amber");
                 InputAndFeedback.Require(item.ItemPrefab && item.ItemDrop, "Cannot clone Amber for packed item.");
-                var shared = item.ItemDrop.m_itemData;
+                var itemData = item.ItemDrop.m_itemData;
                 // The cloned Amber item would otherwise share its SharedData with real Amber, so
                 // renaming or reweighting it would change Amber too; a shallow copy keeps the
                 // edits local.
-                shared.m_shared = (ItemDrop.ItemData.SharedData)AccessTools.Method(typeof(object),"MemberwiseClone").Invoke(shared.m_shared,null);
-                shared.m_shared.m_name = "Packed " + type.Label;
-                shared.m_shared.m_icons = new[] { piece.m_icon };
-                shared.m_shared.m_description = "Empty packed " + type.Label + ". Put in your hotbar, aim at water, and use its number key. Keep aiming for 2.5 seconds to summon. Cargo stays at the packing location.";
+                itemData.m_shared = (ItemDrop.ItemData.SharedData)AccessTools.Method(typeof(object),"MemberwiseClone").Invoke(itemData.m_shared,null);
+                itemData.m_shared.m_name = "Packed " + type.Label;
+                itemData.m_shared.m_icons = new[] { piece.m_icon };
+                itemData.m_shared.m_description = "Empty packed " + type.Label + ". Put in your hotbar, aim at water, and use its number key. Keep aiming for 2.5 seconds to summon. Cargo stays at the packing location.";
                 // A stack size of 1 matches the readers, which reject any packed item whose stack
                 // is not exactly 1.
-                shared.m_shared.m_maxStackSize = 1; shared.m_shared.m_weight = 10f; shared.m_shared.m_value = 0; shared.m_shared.m_teleportable = true;
-                shared.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Material; shared.m_dropPrefab = item.ItemPrefab;
+                itemData.m_shared.m_maxStackSize = 1; itemData.m_shared.m_weight = 10f; itemData.m_shared.m_value = 0; itemData.m_shared.m_teleportable = true;
+                itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Material; itemData.m_dropPrefab = item.ItemPrefab;
                 PackedShipVisual.Build(item.ItemPrefab, boat);
                 InputAndFeedback.Require(ItemManager.Instance.AddItem(item), "Packed item registration failed: " + type.Item);
             }
@@ -97,7 +97,7 @@ internal static class PackedShipPayload
             !data.TryGetValue("PortableShips.Ship",out string ship) || ship!=expectedShip ||
             !data.TryGetValue("PortableShips.Transaction",out string tx) || !Guid.TryParseExact(tx,"N",out _))
             return false; if(!HullReinforcementPolicy.Read(data,out int hullLevel)) return false;
-        bool hasUpgrades=data.TryGetValue("PortableShips.LongshipUpgrades",out string up)&&!string.IsNullOrEmpty(up);
+        bool hasUpgrades=data.TryGetValue("PortableShips.LongshipUpgrades",out string upgrades)&&!string.IsNullOrEmpty(upgrades);
         // Schema 1 came before upgrades, so any upgrade key there means the data does not match
         // its version.
         if(schema=="1") { if(hasUpgrades||data.ContainsKey("PortableShips.UpgradeKind")) return false; }
@@ -123,7 +123,7 @@ internal static class PackedShipPayload
 }
 internal static class PackedShipVisual
 {
-    struct World { public Dictionary<Transform,Transform> transforms; }
+    struct TransformCopies { public Dictionary<Transform,Transform> transforms; }
     /// <summary>
     /// Copies the visible hull, mast and sail meshes of the boat under the item's attach point,
     /// scales the copy to fit, and replaces the Amber model with it.
@@ -132,7 +132,7 @@ internal static class PackedShipVisual
     {
         var attach = item.transform.Find("attach"); InputAndFeedback.Require(attach,"Packed item attach transform unavailable.");
         var root = new GameObject("MiniatureShip"); root.transform.SetParent(attach,false);
-        var world=new World{transforms=new Dictionary<Transform,Transform>{[boat.transform]=root.transform}};
+        var copies=new TransformCopies{transforms=new Dictionary<Transform,Transform>{[boat.transform]=root.transform}};
         var meshes=new List<MeshRenderer>(); bool hasHull=false,hasMast=false,hasSail=false;
         foreach(var renderer in boat.GetComponentsInChildren<Renderer>(true))
         {
@@ -147,7 +147,7 @@ internal static class PackedShipVisual
             if(!mesh||mesh.vertexCount==0) continue;
             // The copied transform chain keeps every local offset, so each mesh sits where it did
             // on the real boat.
-            var objectForMesh=MaterializeWorldPath(renderer.transform,ref world).gameObject; var filter=objectForMesh.AddComponent<MeshFilter>(); filter.sharedMesh=mesh;
+            var objectForMesh=CopyPath(renderer.transform,ref copies).gameObject; var filter=objectForMesh.AddComponent<MeshFilter>(); filter.sharedMesh=mesh;
             var output=objectForMesh.AddComponent<MeshRenderer>(); output.sharedMaterials=renderer.sharedMaterials; output.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off; output.receiveShadows=true; output.enabled=true;
             meshes.Add(output); hasHull|=MiniatureShipParts.IsHull(path); hasMast|=MiniatureShipParts.IsMast(path); hasSail|=MiniatureShipParts.IsSail(path);
         }
@@ -181,10 +181,10 @@ internal static class PackedShipVisual
     /// Copies the chain of parents up to the boat root, which is already mapped to the root object,
     /// and reuses any copy already made so parts share their parents.
     /// </summary>
-    static Transform MaterializeWorldPath(Transform source,ref World world)
+    static Transform CopyPath(Transform source,ref TransformCopies copies)
     {
-        if(world.transforms.TryGetValue(source,out var copied)) return copied;
-        var parent=MaterializeWorldPath(source.parent,ref world); var copy=new GameObject(source.name).transform; copy.SetParent(parent,false);
-        copy.localPosition=source.localPosition; copy.localRotation=source.localRotation; copy.localScale=source.localScale; world.transforms.Add(source,copy); return copy;
+        if(copies.transforms.TryGetValue(source,out var copied)) return copied;
+        var parent=CopyPath(source.parent,ref copies); var copy=new GameObject(source.name).transform; copy.SetParent(parent,false);
+        copy.localPosition=source.localPosition; copy.localRotation=source.localRotation; copy.localScale=source.localScale; copies.transforms.Add(source,copy); return copy;
     }
 }

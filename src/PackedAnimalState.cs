@@ -205,6 +205,6 @@ internal sealed class PackedAnimalState
         state=null;
         // Needs stack 1, state "ready", an "N" format transaction GUID and a valid encoded state
         // for the expected prefab.
-        return stack==1&&data.TryGetValue("PortableShips.AnimalState",out string ready)&&ready=="ready"&&data.TryGetValue("PortableShips.AnimalTransaction",out string tx)&&Guid.TryParseExact(tx,"N",out _)&&data.TryGetValue("PortableShips.Animal",out string encoded)&&TryDecode(encoded,prefab,out state);
+        return stack==1&&data.TryGetValue("PortableShips.AnimalState",out string status)&&status=="ready"&&data.TryGetValue("PortableShips.AnimalTransaction",out string tx)&&Guid.TryParseExact(tx,"N",out _)&&data.TryGetValue("PortableShips.Animal",out string encoded)&&TryDecode(encoded,prefab,out state);
     }
 }

@@ -71,7 +71,7 @@ namespace PortableShips
         /// Starts from 900 seconds, is clamped to 60 to 900, then converted to ticks; checked
         /// arithmetic throws instead of wrapping past long.MaxValue.
         /// </summary>
-        internal static long HornDeadline(ZDO zdo,long now) { Required(zdo.GetString(RequiredKey,"")); float s=900; foreach(var p in Providers.Values) s=p.Horn(zdo,s); if(float.IsNaN(s)||float.IsInfinity(s)) throw new InvalidOperationException("Invalid addon horn duration."); return checked(now+TimeSpan.FromSeconds(Math.Max(60,Math.Min(900,s))).Ticks); }
+        internal static long HornDeadline(ZDO zdo,long now) { Required(zdo.GetString(RequiredKey,"")); float seconds=WindHornPolicy.CooldownSeconds; foreach(var p in Providers.Values) seconds=p.Horn(zdo,seconds); if(float.IsNaN(seconds)||float.IsInfinity(seconds)) throw new InvalidOperationException("Invalid addon horn duration."); return checked(now+TimeSpan.FromSeconds(Math.Max(60,Math.Min(WindHornPolicy.CooldownSeconds,seconds))).Ticks); }
         internal static void HornUsed(ZDO zdo) { foreach(var p in Providers.Values) p.HornUsed(zdo); }
     }
     internal static class ShipCargoDropService

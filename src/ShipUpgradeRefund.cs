@@ -111,19 +111,18 @@ namespace PortableShips
                             Record(tx, "upgrade-refund-crate", crateView.GetZDO().m_uid.ToString());
                             crates++;
                         }
-                        Inventory target = refundInventory;
-                        int before = InventoryCount(target, name);
+                        int before = InventoryCount(refundInventory, name);
                         bool stored = false;
                         int added = 0;
                         try
                         {
-                            stored = target.AddItem(prefab, 1);
+                            stored = refundInventory.AddItem(prefab, 1);
                         }
                         finally
                         {
                             // Counts what actually landed, even if AddItem throws, so refund keeps
                             // only what still needs giving.
-                            added = Mathf.Clamp(InventoryCount(target, name) - before, 0, 1);
+                            added = Mathf.Clamp(InventoryCount(refundInventory, name) - before, 0, 1);
                             refund[name] -= added;
                         }
                         InputAndFeedback.Require(stored && added == 1,

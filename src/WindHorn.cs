@@ -8,7 +8,7 @@ namespace PortableShips
     {
         private Ship ship;private ZNetView view;private GameObject model;
         private GameObject sound;
-        private bool visualPaid,placed;private Vector3 anchor;private float retry;
+        private bool modelHasHorn,placed;private Vector3 anchor;private float retry;
         internal static bool Installed(ZDO zdo)=>zdo.GetBool("PortableShips.WindHorn",false);
         internal bool HasHorn=>view&&view.IsValid()&&Installed(view.GetZDO());
         internal Ship Ship=>ship;
@@ -67,7 +67,7 @@ namespace PortableShips
             if(!view||!view.IsValid()||!Player.m_localPlayer||!ship.m_shipControlls||!ship.m_shipControlls.m_attachPoint)return;
             // Rebuilds the model only when it is missing or its installed/uninstalled look no
             // longer matches the ZDO flag.
-            if(model&&visualPaid==HasHorn)return;
+            if(model&&modelHasHorn==HasHorn)return;
             if(Time.time<retry)return;
             // The retry stamp is set before the attempt so a throwing build waits five seconds;
             // success clears it so later changes rebuild at once.
@@ -76,7 +76,7 @@ namespace PortableShips
             {
                 if(model)Destroy(model);
                 model=WindHornVisual.Create(this,ship.transform,Anchor,HasHorn);
-                visualPaid=HasHorn;retry=0f;
+                modelHasHorn=HasHorn;retry=0f;
             }
             catch(Exception error){PortableShipsPlugin.Instance.Error("Njörðr's Horn model: "+error.Message);}
         }

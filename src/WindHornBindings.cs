@@ -4,7 +4,7 @@ namespace PortableShips
 {
     internal static class WindHornBindings
     {
-        private const float HornScale=1.65f;
+        internal const float HornScale=1.65f;
         /// <summary>
         /// Centre, up direction and radius describe the horn as a curve in t, with radius growing
         /// quadratically from the narrow end at 0 to the bell at 1.
@@ -59,8 +59,8 @@ namespace PortableShips
                 Vector3 foot=new Vector3(x,.972f,Center(t).z);
                 Part(parent,PrimitiveType.Cube,"Bolted bronze foot",foot,new Vector3(.105f,.024f,.14f),bronze);
                 Vector3 top=Center(t)+Vector3.right*(side*(Radius(t)+.009f))-Up(t)*(Radius(t)*.25f);
-                var fence=Part(parent,PrimitiveType.Cube,"Bronze retaining arm",(foot+top)*.5f,new Vector3(.027f,Vector3.Distance(foot,top)+.025f,.045f),bronze);
-                fence.transform.localRotation=Quaternion.FromToRotation(Vector3.up,top-foot);
+                var arm=Part(parent,PrimitiveType.Cube,"Bronze retaining arm",(foot+top)*.5f,new Vector3(.027f,Vector3.Distance(foot,top)+.025f,.045f),bronze);
+                arm.transform.localRotation=Quaternion.FromToRotation(Vector3.up,top-foot);
                 foreach(float z in new[]{-.045f,.045f})
                     Part(parent,PrimitiveType.Sphere,"Bronze rivet",foot+new Vector3(0f,.018f,z),new Vector3(.034f,.018f,.034f),bronze);
             }
@@ -68,12 +68,12 @@ namespace PortableShips
         private static GameObject Part(Transform parent,PrimitiveType shape,string name,Vector3 center,
             Vector3 size,Material material)
         {
-            var item=GameObject.CreatePrimitive(shape);item.name=name;
+            var part=GameObject.CreatePrimitive(shape);part.name=name;
             // Colliders are removed at once so the decorative parts do not block raycasts or
             // interaction on the horn mount.
-            Object.DestroyImmediate(item.GetComponent<Collider>());item.transform.SetParent(parent,false);
-            item.transform.localPosition=center;item.transform.localScale=size;
-            item.GetComponent<MeshRenderer>().sharedMaterial=material;return item;
+            Object.DestroyImmediate(part.GetComponent<Collider>());part.transform.SetParent(parent,false);
+            part.transform.localPosition=center;part.transform.localScale=size;
+            part.GetComponent<MeshRenderer>().sharedMaterial=material;return part;
         }
     }
     internal sealed class WindHornBindingMesh:MonoBehaviour

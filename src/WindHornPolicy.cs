@@ -15,8 +15,8 @@ namespace PortableShips
         {
             // Rounds up to the next multiple of one eighth of the wind period, at least 1; e.g.
             // period 800 at now 250 gives 300.
-            long quarter=Math.Max(1,windPeriod/8);
-            return (Math.Floor(now/quarter)+1)*quarter;
+            long eighth=Math.Max(1,windPeriod/8);
+            return (Math.Floor(now/eighth)+1)*eighth;
         }
         /// <summary>
         /// Shifts the angle by 30 to 330 degrees away from the current one, so the new wind is

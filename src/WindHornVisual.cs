@@ -26,8 +26,8 @@ internal static class WindHornVisual
         horn = NativeMaterial("HardAntler");
         bronze = NativeMaterial("Bronze");
 
-        List<Vector3> v = [];
-        List<Vector2> u = [];
+        List<Vector3> vertices = [];
+        List<Vector2> uvs = [];
         List<int>[] submeshes = [[], []];
         const int segments = 24, radial = 16;
         // Builds a tube of 25 rings by 17 vertices, where the last vertex of each ring repeats the
@@ -42,8 +42,8 @@ internal static class WindHornVisual
             for (int p = 0; p <= radial; p++)
             {
                 float angle = p * Mathf.PI * 2 / radial;
-                v.Add(center + radius * (Vector3.right * Mathf.Cos(angle) + up * Mathf.Sin(angle)));
-                u.Add(new(p / (float)radial, d));
+                vertices.Add(center + radius * (Vector3.right * Mathf.Cos(angle) + up * Mathf.Sin(angle)));
+                uvs.Add(new(p / (float)radial, d));
                 if (ring == 0 || p == radial) continue;
                 int a = (ring - 1) * (radial + 1) + p, b = ring * (radial + 1) + p;
                 // Rings 4 to 21, except ring 17, use the first material; the narrow tip, ring 17
@@ -51,15 +51,15 @@ internal static class WindHornVisual
                 submeshes[ring is > 3 and < 22 && ring != 17 ? 0 : 1].AddRange([a, a + 1, b, a + 1, b + 1, b]);
             }
         }
-        int mouth = v.Count;
-        v.Add(new(0, .25f, .61f));
-        u.Add(new(.5f, .5f));
+        int mouth = vertices.Count;
+        vertices.Add(new(0, .25f, .61f));
+        uvs.Add(new(.5f, .5f));
         // Index 408 is the first vertex of ring 24 (24 × 17), so this fan closes the mouth at the
         // wide end with the first material.
-        for (int p = 0; p < radial; p++) submeshes[0].AddRange([mouth, 408 + p, 408 + p + 1]);
+        for (int p = 0; p < radial; p++) submeshes[0].AddRange([mouth, segments * (radial + 1) + p, segments * (radial + 1) + p + 1]);
         mesh = new() { name = "PortableShips_WindHorn", subMeshCount = 2 };
-        mesh.SetVertices(v);
-        mesh.SetUVs(0, u);
+        mesh.SetVertices(vertices);
+        mesh.SetUVs(0, uvs);
         mesh.SetTriangles(submeshes[0], 0);
         mesh.SetTriangles(submeshes[1], 1);
         // Normals must be recalculated after the triangles are set because they are derived from
@@ -99,16 +99,16 @@ internal static class WindHornVisual
             // independent of where the prefab itself sits.
             copy.localPosition = asset.transform.InverseTransformPoint(r.transform.position);
             copy.localRotation = Quaternion.Inverse(asset.transform.rotation) * r.transform.rotation;
-            Vector3 source = asset.transform.lossyScale, rendererScale = r.transform.lossyScale;
-            copy.localScale = new(rendererScale.x / source.x, rendererScale.y / source.y, rendererScale.z / source.z);
+            Vector3 rootScale = asset.transform.lossyScale, rendererScale = r.transform.lossyScale;
+            copy.localScale = new(rendererScale.x / rootScale.x, rendererScale.y / rootScale.y, rendererScale.z / rootScale.z);
             copy.gameObject.AddComponent<MeshFilter>().sharedMesh = r.GetComponent<MeshFilter>().sharedMesh;
             copy.gameObject.AddComponent<MeshRenderer>().sharedMaterials = r.sharedMaterials;
-            Bounds b = r.GetComponent<MeshFilter>().sharedMesh.bounds;
+            Bounds meshBounds = r.GetComponent<MeshFilter>().sharedMesh.bounds;
             // Transforms all eight corners of each mesh's local bounds into mount space, giving an
             // axis-aligned box that still fits rotated parts.
             for (int x = -1; x <= 1; x += 2) for (int y = -1; y <= 1; y += 2) for (int z = -1; z <= 1; z += 2)
                     {
-                        Vector3 local = mount.InverseTransformPoint(copy.TransformPoint(b.center + Vector3.Scale(b.extents, new(x, y, z))));
+                        Vector3 local = mount.InverseTransformPoint(copy.TransformPoint(meshBounds.center + Vector3.Scale(meshBounds.extents, new(x, y, z))));
                         if (first) { bounds = new(local, Vector3.zero); first = false; }
                         else bounds.Encapsulate(local);
                     }
@@ -137,7 +137,7 @@ internal static class WindHornVisual
             {
                 GameObject part = new("Horn"); part.transform.SetParent(root.transform, false);
                 part.transform.localPosition = new(0, 1, -.48f);
-                part.transform.localScale = Vector3.one * 1.65f;
+                part.transform.localScale = Vector3.one * WindHornBindings.HornScale;
                 part.AddComponent<MeshFilter>().sharedMesh = mesh;
                 part.AddComponent<MeshRenderer>().sharedMaterials = [horn!, bronze!];
                 // Wraps two bindings around the horn at 30% and 70% of its length, and each one
@@ -184,16 +184,16 @@ internal static class WindHornVisual
                 note = clip;
             }
             GameObject result = new("PortableShips_HornSound") { transform = { position = point } };
-            var player = result.AddComponent<AudioSource>();
-            player.clip = note; player.spatialBlend = 1; player.volume = .95f;
+            var audioSource = result.AddComponent<AudioSource>();
+            audioSource.clip = note; audioSource.spatialBlend = 1; audioSource.volume = .95f;
             GameObject? demister = PrefabManager.Instance.GetPrefab("sfx_demister_start");
-            AudioSource? dsp = demister ? demister!.GetComponentInChildren<AudioSource>(true) : null;
+            AudioSource? demisterSource = demister ? demister!.GetComponentInChildren<AudioSource>(true) : null;
             // Borrows the game's own mixer group when that prefab exists, so the horn follows the
             // game's volume settings.
-            if (dsp) player.outputAudioMixerGroup = dsp!.outputAudioMixerGroup;
-            player.minDistance = 4; player.maxDistance = 65; player.rolloffMode = AudioRolloffMode.Linear;
+            if (demisterSource) audioSource.outputAudioMixerGroup = demisterSource!.outputAudioMixerGroup;
+            audioSource.minDistance = 4; audioSource.maxDistance = 65; audioSource.rolloffMode = AudioRolloffMode.Linear;
             // The object is destroyed at 2.9 s, just after the 2.5 s clip ends.
-            player.Play(); UnityEngine.Object.Destroy(result, 2.9f); return result;
+            audioSource.Play(); UnityEngine.Object.Destroy(result, 2.9f); return result;
         }
         catch (Exception error) { PortableShipsPlugin.Instance.LogInfo("Horn sound: " + error.Message); return null; }
     }

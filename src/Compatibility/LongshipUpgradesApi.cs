@@ -46,12 +46,12 @@ namespace PortableShips.Compatibility
             // The layout is checked before any key is read, so a changed add-on fails with a
             // specific message instead of producing a partial key set.
             ValidateContract();
-            foreach (System.Reflection.FieldInfo item in Parts.GetFields(
+            foreach (System.Reflection.FieldInfo field in Parts.GetFields(
                 System.Reflection.BindingFlags.Static
                 | System.Reflection.BindingFlags.Public
                 | System.Reflection.BindingFlags.NonPublic))
-                if (item.FieldType == typeof(int) && item.IsInitOnly && item.Name.StartsWith("s_"))
-                    IntKeys.Add((int)item.GetValue(null));
+                if (field.FieldType == typeof(int) && field.IsInitOnly && field.Name.StartsWith("s_"))
+                    IntKeys.Add((int)field.GetValue(null));
             // These keys are not declared on the parts type but are still written to the ship's
             // saved data, so they are added by hand alongside the reflected ones.
             IntKeys.UnionWith(new[]
@@ -113,9 +113,9 @@ namespace PortableShips.Compatibility
                 typeof(BepInEx.Configuration.ConfigEntry<int>), true);
             Field(Main, "healthUpgradeLvl2",
                 typeof(BepInEx.Configuration.ConfigEntry<int>), true);
-            System.Reflection.PropertyInfo map = HarmonyLib.AccessTools.Property(Main, "ShipMapsEnabled");
-            InputAndFeedback.Require(map != null && map.PropertyType == typeof(bool)
-                && map.GetGetMethod(true)?.IsStatic == true,
+            System.Reflection.PropertyInfo mapsEnabled = HarmonyLib.AccessTools.Property(Main, "ShipMapsEnabled");
+            InputAndFeedback.Require(mapsEnabled != null && mapsEnabled.PropertyType == typeof(bool)
+                && mapsEnabled.GetGetMethod(true)?.IsStatic == true,
                 "Longship Upgrades compatibility: map setting changed. Item unchanged.");
             foreach (string key in new[] { "MastUpgraded", "MastRemoved", "LanternUpgraded",
                      "LanternDisabled", "TentUpgraded", "TentDisabled", "LightDisabled",
@@ -126,12 +126,12 @@ namespace PortableShips.Compatibility
                 // Each expected key name must hash to the value of some "s_" field; a renamed or
                 // removed key stops the whole check, leaving the item unchanged.
                 bool found = false;
-                foreach (System.Reflection.FieldInfo item in Parts.GetFields(
+                foreach (System.Reflection.FieldInfo field in Parts.GetFields(
                     System.Reflection.BindingFlags.Static
                     | System.Reflection.BindingFlags.Public
                     | System.Reflection.BindingFlags.NonPublic))
-                    if (item.FieldType == typeof(int) && item.IsInitOnly && item.Name.StartsWith("s_")
-                        && (int)item.GetValue(null) == key.GetStableHashCode())
+                    if (field.FieldType == typeof(int) && field.IsInitOnly && field.Name.StartsWith("s_")
+                        && (int)field.GetValue(null) == key.GetStableHashCode())
                         found = true;
                 InputAndFeedback.Require(found,
                     "Longship Upgrades compatibility: persisted key changed: " + key + ". Item unchanged.");
@@ -155,12 +155,12 @@ namespace PortableShips.Compatibility
         /// rather than when it is called.
         /// </summary>
         private static void Method(
-            System.Type type, string name, System.Type result, bool isStatic,
+            System.Type type, string name, System.Type returnType, bool isStatic,
             params System.Type[] args)
         {
             System.Reflection.MethodInfo method = HarmonyLib.AccessTools.Method(
                 type, name, args);
-            InputAndFeedback.Require(method != null && method.ReturnType == result
+            InputAndFeedback.Require(method != null && method.ReturnType == returnType
                 && method.IsStatic == isStatic,
                 "Longship Upgrades compatibility: method changed: " + type.Name + "." + name + ". Item unchanged.");
         }

@@ -121,10 +121,10 @@ internal static class LongshipUpgradesCompatibility
     private static void CaptureMap(LongshipUpgradesApi api, ZDO zdo, UpgradePayload result)
     {
         object[] args = { zdo.m_uid, null };
-        bool enabled = (bool)api.Call("TryGetShipMapData", args);
+        bool found = (bool)api.Call("TryGetShipMapData", args);
         byte[] direct = zdo.GetByteArray(ZDOVars.s_data);
         int directRevision = zdo.GetInt(MapRevision);
-        if (enabled)
+        if (found)
         {
             var data = args[1];
             result.Map = (byte[])((byte[])AccessTools.Field(data.GetType(), "Data").GetValue(data)).Clone();

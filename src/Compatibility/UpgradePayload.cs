@@ -135,7 +135,7 @@ internal static class UpgradeTransactionGuards
         Assembly assembly = info.Instance.GetType().Assembly;
         foreach (string typeName in new[] { "LongshipUpgrades.LongshipPartController", "LongshipUpgrades.ShipTrophyStand", "LongshipUpgrades.ShipTurret" })
         { Type type = assembly.GetType(typeName); if (type == null) continue; foreach (string m in new[] { "Interact", "UseItem" }) if (AccessTools.Method(type, m) is { } method) yield return method; }
-        Type turret = assembly.GetType("LongshipUpgrades.ShipTurret"); if (turret != null) if (AccessTools.Method(turret, "FixedUpdate") is { } fast) yield return fast;
+        Type turret = assembly.GetType("LongshipUpgrades.ShipTurret"); if (turret != null) if (AccessTools.Method(turret, "FixedUpdate") is { } fixedUpdate) yield return fixedUpdate;
     }
     /// <summary>
     /// Returning false skips the original method while the ship is reserved.
