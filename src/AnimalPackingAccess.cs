@@ -38,7 +38,7 @@ internal sealed class AnimalPackingAccess : MonoBehaviour {
  /// </summary>
  internal void BeginRequest(string token){requested=token;Rejection="";if(!view.HasOwner())view.ClaimOwnership();Beastbinding.Publish(Player.m_localPlayer);ZNetView localView=Player.m_localPlayer.GetComponent<ZNetView>();if(view.GetZDO().GetOwner()!=ZNet.GetUID())ZDOMan.instance.ForceSendZDO(view.GetZDO().GetOwner(),localView.GetZDO().m_uid);view.InvokeRPC(RequestRpc,token);}
  private void Request(long sender,string token){ if(!view.IsValid()||!view.IsOwner())return;
-  try{Guid id;InputAndFeedback.Require(Guid.TryParseExact(token,"N",out id),"Invalid animal request.");
+  try{InputAndFeedback.Require(Guid.TryParseExact(token,"N",out _),"Invalid animal request.");
    // A repeat request with the same live lease is answered as success, so a resent request does
    // not fail on its own reservation.
    if(view.GetZDO().GetString("PortableShips.AnimalLease","")==token&&Owns(view,token)){view.InvokeRPC(sender,ReplyRpc,token,"");return;}
@@ -122,12 +122,12 @@ internal static class AnimalPackingService {
  internal static void Pack(Player player,Character actor,string token){Validate(player,actor);AnimalType type=AnimalIdentification.FromCharacter(actor);ZNetView view=actor.GetComponent<ZNetView>();InputAndFeedback.Require(AnimalPackingAccess.Owns(view,token),"Animal reservation changed. Try again.");PackedAnimalState state=AnimalSnapshot.Capture(actor,type);string tx=TransactionJournal.NewId();ItemDrop.ItemData item=PackedAnimalItem.Create(type,state,tx);Inventory inventory=player.GetInventory();InputAndFeedback.Require(inventory.CanAddItem(item),"No room for the packed animal.");
   // The intent entry is written before the inventory or ZDO is touched, so every later state can
   // be matched to a journal record.
-  TransactionJournal.Write(tx,"animal-pack-intent",$"player={player.GetPlayerID()} animal={type.Prefab} identity={state.Identity} zdo={view.GetZDO().m_uid} hp={state.Health}/{state.MaxHealth} saddle={state.Saddle}");bool itemAdded=false;PortableShipsPlugin.Instance.Busy=true;
+  TransactionJournal.Write(tx,"animal-pack-intent",$"player={player.GetPlayerID()} animal={type.Prefab} identity={state.Identity} zdo={view.GetZDO().m_uid} hp={state.Health}/{state.MaxHealth} saddle={state.Saddle}");bool marked=false;PortableShipsPlugin.Instance.Busy=true;
   // Order matters: the item is added first, authority and the animal are rechecked, then the
   // transaction mark is set before Destroy, so a crash after this point leaves both the item and
   // the mark for recovery.
-  try{InputAndFeedback.Require(inventory.AddItem(item)&&inventory.ContainsItem(item),"Unable to reserve an inventory slot.");InputAndFeedback.Require(AnimalPackingAccess.Owns(view,token),"Animal authority changed before packing.");ValidateActor(actor);view.GetZDO().Set("PortableShips.Transaction","animal-pack:"+tx);itemAdded=true;ZDOID id=view.GetZDO().m_uid;ZDOMan manager=ZDOMan.instance;TransactionJournal.Write(tx,"animal-delete-intent",id.ToString());view.Destroy();PortableShipsPlugin.Instance.StartCoroutine(Complete(player,inventory,item,manager,id,tx));}
-  catch{PortableShipsPlugin.Instance.Busy=false;if(!itemAdded)inventory.RemoveItem(item);else PortableShipsPlugin.Instance.Error($"Animal packing {tx} interrupted; pending item/lock retained. Check the journal before recovery.");throw;}
+  try{InputAndFeedback.Require(inventory.AddItem(item)&&inventory.ContainsItem(item),"Unable to reserve an inventory slot.");InputAndFeedback.Require(AnimalPackingAccess.Owns(view,token),"Animal authority changed before packing.");ValidateActor(actor);view.GetZDO().Set("PortableShips.Transaction","animal-pack:"+tx);marked=true;ZDOID id=view.GetZDO().m_uid;ZDOMan manager=ZDOMan.instance;TransactionJournal.Write(tx,"animal-delete-intent",id.ToString());view.Destroy();PortableShipsPlugin.Instance.StartCoroutine(Complete(player,inventory,item,manager,id,tx));}
+  catch{PortableShipsPlugin.Instance.Busy=false;if(!marked)inventory.RemoveItem(item);else PortableShipsPlugin.Instance.Error($"Animal packing {tx} interrupted; pending item/lock retained. Check the journal before recovery.");throw;}
  }
  /// <summary>
  /// Waits up to 15 real-time seconds for the deleted animal's ZDO to disappear, stopping early if

@@ -9,11 +9,11 @@ namespace PortableShips
  {
   internal static bool Matches(IDictionary<string,string> data,int stack,string prefab,string actualPrefab,string shipLock)
   {
-   string state,tx,pack;Guid g;
+   string state,tx,packedShip;
    // All six conditions must hold: a single-item stack still marked "deploying", a transaction id
    // that parses as a 32-digit "N" Guid, a packed prefab equal to both the expected and the aimed
    // ship's prefab, and a ship lock of exactly "deploy:" plus that same id.
-   return stack==1 && data.TryGetValue("PortableShips.State",out state) && state=="deploying" && data.TryGetValue("PortableShips.Transaction",out tx) && Guid.TryParseExact(tx,"N",out g) && data.TryGetValue("PortableShips.Ship",out pack) && pack==prefab && actualPrefab==prefab && shipLock=="deploy:"+tx;
+   return stack==1 && data.TryGetValue("PortableShips.State",out state) && state=="deploying" && data.TryGetValue("PortableShips.Transaction",out tx) && Guid.TryParseExact(tx,"N",out _) && data.TryGetValue("PortableShips.Ship",out packedShip) && packedShip==prefab && actualPrefab==prefab && shipLock=="deploy:"+tx;
   }
  }
  internal static class DeploymentRecovery
@@ -33,10 +33,10 @@ namespace PortableShips
    ShipType type=ShipIdentification.FromShip(ship);
    ItemDrop.ItemData[] pending=player.GetInventory().GetAllItems().Where(i=>ShipIdentification.FromItem(i)==type && DeploymentRecoveryPolicy.Matches(i.m_customData,i.m_stack,type.Prefab,type.Prefab,view.GetZDO().GetString("PortableShips.Transaction",""))).ToArray();
    InputAndFeedback.Require(pending.Length==1,"Need exactly one matching pending item and its locked ship in this world. Nothing changed.");
-   ItemDrop.ItemData item=pending[0];string validation;float ignored;
+   ItemDrop.ItemData item=pending[0];string validation;
    // Payload validation runs on a copy with State forced to "ready", so a pending item is judged
    // like a normal packed one while the item's own custom data stays "deploying".
-   InputAndFeedback.Require(PackedShipPayload.TryRead(new Dictionary<string,string>(item.m_customData){["PortableShips.State"]="ready"},type.Prefab,item.m_stack,out ignored,out validation),validation);
+   InputAndFeedback.Require(PackedShipPayload.TryRead(new Dictionary<string,string>(item.m_customData){["PortableShips.State"]="ready"},type.Prefab,item.m_stack,out _,out validation),validation);
    ShipAddonAPI.Validate(item);
    PortableShips.Compatibility.UpgradePayload upgrades=PortableShips.Compatibility.LongshipUpgradesCompatibility.Read(item,type);
    InputAndFeedback.Require(PrivateArea.CheckAccess(ship.transform.position,0,true,false),"A ward prevents recovery here.");
@@ -95,13 +95,13 @@ namespace PortableShips
     // An empty name still lays out placeholder text so the plate is sized; the lettering loop
     // below is skipped for an empty name.
     Generate(name.Length==0?"Ship name":name);
-    TMPro.TMP_TextInfo info=generator.textInfo;Bounds b=new Bounds();bool any=true;
-    foreach(TMPro.TMP_MeshInfo mesh in info.meshInfo)for(int i=0;i<mesh.vertexCount;i++){ if(any){b=new Bounds(mesh.vertices[i],Vector3.zero);any=false;} else b.Encapsulate(mesh.vertices[i]);}
-    InputAndFeedback.Require(!any&&b.size.x>.001f,"Ship name font produced no visible glyphs.");
+    TMPro.TMP_TextInfo info=generator.textInfo;Bounds textBounds=new Bounds();bool empty=true;
+    foreach(TMPro.TMP_MeshInfo mesh in info.meshInfo)for(int i=0;i<mesh.vertexCount;i++){ if(empty){textBounds=new Bounds(mesh.vertices[i],Vector3.zero);empty=false;} else textBounds.Encapsulate(mesh.vertices[i]);}
+    InputAndFeedback.Require(!empty&&textBounds.size.x>.001f,"Ship name font produced no visible glyphs.");
     const float maximumWidth=3.6f, maximumHeight=.30f;
     // Fits the text inside 3.6 m by 0.30 m; for example bounds of 12 by 1.5 scale to min(0.3, 0.2)
     // = 0.2, giving 2.4 m by 0.3 m.
-    float scale=Mathf.Min(maximumWidth/b.size.x,maximumHeight/Mathf.Max(b.size.y,.001f));
+    float scale=Mathf.Min(maximumWidth/textBounds.size.x,maximumHeight/Mathf.Max(textBounds.size.y,.001f));
     BoonRuneVisual.HullSurface hullSurface=new BoonRuneVisual.HullSurface(ship);
     try
     {
@@ -109,7 +109,6 @@ namespace PortableShips
      Vector3 outward=ship.transform.TransformDirection(normal).normalized;
      Vector3 right=Vector3.Cross(outward,ship.transform.up).normalized;
      Vector3 up=Vector3.Cross(right,outward).normalized;
-     Vector3 originCenter=center;
      // Samples 25 columns across 4.8 m (0.2 m apart), scanning from 1.6 m above the anchor down to
      // -0.4 m in 6 cm steps for the highest hull hit; NaN marks a column that found no hull.
      float[] rim=Enumerable.Repeat(float.NaN,25).ToArray();
@@ -128,7 +127,7 @@ namespace PortableShips
      {
       // Maps a lateral offset onto the 25 rim samples, clamped at the ends, and caps the resulting
       // rise at ±0.6 m so one stray hit cannot throw the plate off the hull.
-      const float span=4.8f;float index=Mathf.Clamp01((lateral+Vector3.Dot(at-originCenter,right))/span+.5f)*(rim.Length-1);
+      const float span=4.8f;float index=Mathf.Clamp01((lateral+Vector3.Dot(at-center,right))/span+.5f)*(rim.Length-1);
       int lower=Mathf.FloorToInt(index),upper=Math.Min(lower+1,rim.Length-1);
       float lowerRim=float.IsNaN(rim[lower])?baseRim:rim[lower],upperRim=float.IsNaN(rim[upper])?baseRim:rim[upper];
       return Mathf.Clamp(Mathf.Lerp(lowerRim,upperRim,index-lower)-baseRim,-.6f,.6f);
@@ -145,22 +144,22 @@ namespace PortableShips
        {
         float lift=(j/(float)(vertical-1)-.5f)*height;
         Vector3 origin=at+right*lateral+up*(sampleRim+lift);
-        if(BoonRuneVisual.RayHull(hullSurface.Colliders,new Ray(origin+outward*2,-outward),4,out var backward))
-         fitted[i]=float.IsNaN(fitted[i])?Vector3.Dot(backward.point-origin,outward):Mathf.Max(fitted[i],Vector3.Dot(backward.point-origin,outward));
+        if(BoonRuneVisual.RayHull(hullSurface.Colliders,new Ray(origin+outward*2,-outward),4,out var hit))
+         fitted[i]=float.IsNaN(fitted[i])?Vector3.Dot(hit.point-origin,outward):Mathf.Max(fitted[i],Vector3.Dot(hit.point-origin,outward));
        }
       }
       return NameplateCurve.TryFill(fitted);
      }
-     Vector3 chosen=originCenter;
+     Vector3 chosen=center;
      // Up to 8 rounds, each trying the anchor and 0.3 m and 0.6 m forward; every failed round
      // shrinks the width by 6% (never below 1.25 m) and the text scale by 15%.
      for(int regularAttempt=0;regularAttempt<8&&curve==null;regularAttempt++)
      {
       foreach(float z in new[]{0f,.3f,.6f})
       {
-       Vector3 candidate=originCenter+ship.transform.forward*z;
-       float width=Mathf.Max(1.25f,Mathf.Max(2,b.size.x*scale+.36f)*Mathf.Pow(.94f,regularAttempt));
-       float height=Mathf.Max(.48f,b.size.y*scale+.28f);
+       Vector3 candidate=center+ship.transform.forward*z;
+       float width=Mathf.Max(1.25f,Mathf.Max(2,textBounds.size.x*scale+.36f)*Mathf.Pow(.94f,regularAttempt));
+       float height=Mathf.Max(.48f,textBounds.size.y*scale+.28f);
        if(Reach(width,height,candidate,out float[] fitted))
        {curve=fitted;chosen=candidate;plateWidth=width;plateHeight=height;break;}
       }
@@ -170,16 +169,16 @@ namespace PortableShips
      // rather than not at all.
      if(curve==null)
      {
-      curve=new float[33];chosen=originCenter;
-      plateWidth=Mathf.Max(1.25f,b.size.x*scale+.36f);
-      plateHeight=Mathf.Max(.48f,b.size.y*scale+.28f);
+      curve=new float[33];chosen=center;
+      plateWidth=Mathf.Max(1.25f,textBounds.size.x*scale+.36f);
+      plateHeight=Mathf.Max(.48f,textBounds.size.y*scale+.28f);
      }
      // Keeps at least 0.15 m of board showing on each side of the lettering.
-     scale=Mathf.Min(scale,(plateWidth-.30f)/b.size.x);
+     scale=Mathf.Min(scale,(plateWidth-.30f)/textBounds.size.x);
      InputAndFeedback.Require(BoardSource&&BoardSource.sharedMesh&&BoardSource.GetComponent<MeshRenderer>(),"Native wooden sign board unavailable.");
      Mesh board=NameplateBoardVisual.Build(BoardSource.sharedMesh,plateWidth,plateHeight,(x,y,depth)=>{Vector3 local;Surface(x,y,chosen,out local,depth);return local;});
      Add(board,BoardSource.GetComponent<MeshRenderer>().sharedMaterial,"Wooden name board");
-     bool Surface(float x,float y,Vector3 at,out Vector3 local,float depth=.077f)
+     bool Surface(float x,float y,Vector3 at,out Vector3 local,float depth=NameplateBoardVisual.Ink)
      {
       float index=Mathf.Clamp01(x/plateWidth+.5f)*(curve.Length-1);
       int lower=Mathf.FloorToInt(index),upper=Math.Min(lower+1,curve.Length-1);
@@ -197,19 +196,18 @@ namespace PortableShips
       {
        // Only the first vertexCount vertices are real glyph quads; spare vertices in the pooled
        // mesh are collapsed onto vertex 0.
-       Vector3 p=part.vertices[v<part.vertexCount?v:0]-b.center;
+       Vector3 p=part.vertices[v<part.vertexCount?v:0]-textBounds.center;
        Surface(p.x*scale,p.y*scale,chosen,out vertices[v]);
       }
       mesh.vertices=vertices;
-      var uv1=new List<Vector4>();mesh.GetUVs(0,uv1);
+      var uvs=new List<Vector4>();mesh.GetUVs(0,uvs);
       // The w component of UV0 carries the glyph scale that TextMeshPro shaders use for edge
       // sharpness, so it is multiplied by the same scale as the vertices.
-      for(int u=0;u<uv1.Count;u++){var uv=uv1[u];uv.w*=Mathf.Abs(scale);uv1[u]=uv;}
-      mesh.SetUVs(0,uv1);
+      for(int u=0;u<uvs.Count;u++){var uv=uvs[u];uv.w*=Mathf.Abs(scale);uvs[u]=uv;}
+      mesh.SetUVs(0,uvs);
       // TextMeshPro pools buffers larger than needed; only 6 indices per 4-vertex glyph quad are
       // kept.
-      int[] triangles=mesh.triangles.Take(part.vertexCount/4*6).ToArray();
-      mesh.triangles=triangles;
+      mesh.triangles=mesh.triangles.Take(part.vertexCount/4*6).ToArray();
       mesh.RecalculateNormals();mesh.RecalculateBounds();
       Material target=new Material(part.material);
       if(target.HasProperty("_FaceColor"))target.SetColor("_FaceColor",Color.white);
@@ -242,16 +240,16 @@ namespace PortableShips
        if(!Surface(vertical-.035f,0,chosen,out Vector3 v0)||!Surface(vertical,.055f,chosen,out Vector3 v1)||!Surface(vertical+.035f,0,chosen,out Vector3 v2)||!Surface(vertical,-.055f,chosen,out Vector3 v3))continue;
        int start=vertices.Count;vertices.AddRange(new[]{v0,v1,v2,v3});triangles.AddRange(new[]{start,start+2,start+1,start,start+3,start+2});
       }
-      Shader framework=Shader.Find("Unlit/Color")??Shader.Find("Sprites/Default")??Shader.Find("UI/Default");
-      if(!framework||vertices.Count==0)return;
-      Material boardFrame=new Material(framework);if(boardFrame.HasProperty("_Color"))boardFrame.SetColor("_Color",new Color(.70f,.47f,.18f));if(boardFrame.HasProperty("_MainTex"))boardFrame.SetTexture("_MainTex",Texture2D.whiteTexture);materials.Add(boardFrame);
+      Shader frameShader=Shader.Find("Unlit/Color")??Shader.Find("Sprites/Default")??Shader.Find("UI/Default");
+      if(!frameShader||vertices.Count==0)return;
+      Material boardFrame=new Material(frameShader);if(boardFrame.HasProperty("_Color"))boardFrame.SetColor("_Color",new Color(.70f,.47f,.18f));if(boardFrame.HasProperty("_MainTex"))boardFrame.SetTexture("_MainTex",Texture2D.whiteTexture);materials.Add(boardFrame);
       // The index order is reversed to flip the winding so the trim faces outward, matching the
       // opposite order used when the quads were built.
       Mesh frame=new Mesh{name="Curved gold name trim"};frame.SetVertices(vertices);frame.SetTriangles(triangles.AsEnumerable().Reverse().ToArray(),0);frame.RecalculateBounds();
       Add(frame,boardFrame,"Fine gold trim");
      }
      Trim(plateWidth-.14f,plateHeight*.5f-.06f);
-     PortableShipsPlugin.Instance.LogInfo(string.Format("Hull inscription created: characters={0} width={1:F2}m parts={2}",name.Length,b.size.x*scale,parts.Count));
+     PortableShipsPlugin.Instance.LogInfo(string.Format("Hull inscription created: characters={0} width={1:F2}m parts={2}",name.Length,textBounds.size.x*scale,parts.Count));
      // The previous inscription is destroyed only after the new one is complete.
      foreach(GameObject old in oldParts)if(old){old.SetActive(false);UnityEngine.Object.Destroy(old);}
      foreach(Mesh old in oldMeshes)if(old)UnityEngine.Object.Destroy(old);

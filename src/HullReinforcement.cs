@@ -96,8 +96,7 @@ internal sealed class HullReinforcement : MonoBehaviour
  ExternalHull(ship);
  var inventory = player.GetInventory();
  var materials = inventory.GetAllItems().ToArray();
- Dictionary<int,int> plan;
- InputAndFeedback.Require(BoonCostPlan.TryCreate(materials.Select(i => i.m_dropPrefab != null ? i.m_dropPrefab.name : "").ToArray(), materials.Select(i => i.m_stack).ToArray(), HullReinforcementPolicy.Costs[expected], HullReinforcementPolicy.Amounts, out plan), "Missing hull reinforcement materials. Check the hull's recipe.");
+ InputAndFeedback.Require(BoonCostPlan.TryCreate(materials.Select(i => i.m_dropPrefab != null ? i.m_dropPrefab.name : "").ToArray(), materials.Select(i => i.m_stack).ToArray(), HullReinforcementPolicy.Costs[expected], HullReinforcementPolicy.Amounts, out _), "Missing hull reinforcement materials. Check the hull's recipe.");
     }
     /// <summary>
     /// Busy is always cleared and the reservation released, whether the request succeeds or throws.
@@ -118,7 +117,7 @@ internal sealed class HullReinforcement : MonoBehaviour
  // Refreshes before reading the maximum so that the pre-upgrade value is current; it becomes the
  // baseline the next Refresh rescales from.
  Refresh();
- float target=wear.m_health;
+ float previousMaximum=wear.m_health;
  TransactionJournal.Write(token,"reinforcement-intent","ship="+view.GetZDO().m_uid+" tier="+(previous+1));
  // Marks the ship with a pending transaction before any material is removed; Validate refuses new
  // reinforcements while this is non-empty, and it is cleared only after the commit entry is
@@ -134,7 +133,7 @@ internal sealed class HullReinforcement : MonoBehaviour
  // Saves the maximum captured before payment as the applied maximum, so the Refresh after the tier
  // bump rescales current health from that value to the new tier's maximum instead of treating the
  // change as already applied.
- view.GetZDO().Set(AppliedMax,target); view.GetZDO().Set(HullReinforcementPolicy.TierKey,previous+1);
+ view.GetZDO().Set(AppliedMax,previousMaximum); view.GetZDO().Set(HullReinforcementPolicy.TierKey,previous+1);
  Refresh();
  TransactionJournal.Write(token,"reinforcement-commit",view.GetZDO().m_uid.ToString());
  view.GetZDO().Set("PortableShips.Transaction","");
@@ -209,7 +208,7 @@ internal static class NameplateBoardVisual
    // triangles, so projection onto the curve bends smoothly.
    int a=triangles[t],b=triangles[t+1],c=triangles[t+2];var grid=new int[13,13];
    for(int i=0;i<=12;i++)for(int j=0;j<=12-i;j++)
-   {float u=i/12f,v=j/12f;var source3=vertices[a]+(vertices[b]-vertices[a])*u+(vertices[c]-vertices[a])*v;float nx=(source3.x-bounds.center.x)/Mathf.Max(bounds.size.x,.001f)*width,ny=(source3.y-bounds.center.y)/Mathf.Max(bounds.size.y,.001f)*height,nz=Back+(.5f-(source3.z-bounds.center.z)/Mathf.Max(bounds.size.z,.001f))*Thickness;grid[i,j]=output.Count;output.Add(project(nx,ny,nz));
+   {float u=i/12f,v=j/12f;var sourcePoint=vertices[a]+(vertices[b]-vertices[a])*u+(vertices[c]-vertices[a])*v;float nx=(sourcePoint.x-bounds.center.x)/Mathf.Max(bounds.size.x,.001f)*width,ny=(sourcePoint.y-bounds.center.y)/Mathf.Max(bounds.size.y,.001f)*height,nz=Back+(.5f-(sourcePoint.z-bounds.center.z)/Mathf.Max(bounds.size.z,.001f))*Thickness;grid[i,j]=output.Count;output.Add(project(nx,ny,nz));
     // Falls back to planar coordinates when the source UVs do not match the vertex count.
     coordinates.Add(uv.Length==vertices.Length?uv[a]+(uv[b]-uv[a])*u+(uv[c]-uv[a])*v:new Vector2(nx,ny));}
    for(int i=0;i<12;i++)for(int j=0;j<12-i;j++){indices.AddRange(new[]{grid[i,j],grid[i+1,j],grid[i,j+1]});if(j<12-i-1)indices.AddRange(new[]{grid[i+1,j],grid[i+1,j+1],grid[i,j+1]});}

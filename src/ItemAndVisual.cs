@@ -103,8 +103,7 @@ internal static class PackedShipPayload
         if(schema=="1") { if(hasUpgrades||data.ContainsKey("PortableShips.UpgradeKind")) return false; }
         if(schema=="3"||schema=="4"||schema=="5"||schema=="6"||schema=="7") { if(!data.TryGetValue("PortableShips.SkidbladnirBoon",out string skid)||skid!="1") return false; } else if(data.ContainsKey("PortableShips.SkidbladnirBoon")) return false;
         if(schema=="4"||schema=="5"||schema=="6"||schema=="7") { if(!data.TryGetValue("PortableShips.Nameplate",out string plate)||(plate!="0"&&plate!="1")||!data.TryGetValue("PortableShips.ShipName",out string name)||!ShipNameRules.IsValid(name)||(plate=="0"&&name.Length!=0)) return false; } else if(data.ContainsKey("PortableShips.Nameplate")||data.ContainsKey("PortableShips.ShipName")) return false;
-        bool hornDeployed=false;
-        if(schema=="5"||schema=="6"||schema=="7") { if(!WindHornPolicy.Read(data,out hornDeployed,out _,out _)) return false; } else if(data.ContainsKey("PortableShips.WindHorn")||data.ContainsKey("PortableShips.WindHornId")||data.ContainsKey("PortableShips.WindHornReadyUtc")) return false;
+        if(schema=="5"||schema=="6"||schema=="7") { if(!WindHornPolicy.Read(data,out _,out _,out _)) return false; } else if(data.ContainsKey("PortableShips.WindHorn")||data.ContainsKey("PortableShips.WindHornId")||data.ContainsKey("PortableShips.WindHornReadyUtc")) return false;
         if(schema=="6"||schema=="7") { if(!ShipPortalPolicy.Read(data,expectedShip,out int portalLevel,out _,out _)) return false; } else if(data.ContainsKey("PortableShips.PortalLevel")||data.ContainsKey("PortableShips.PortalId")||data.ContainsKey("PortableShips.PortalTag")) return false;
         // "LongshipUpgrades:1" is accepted only for VikingShip and only when upgrade data is
         // present; "none" must come with no upgrade data.
@@ -133,7 +132,7 @@ internal static class PackedShipVisual
         var attach = item.transform.Find("attach"); InputAndFeedback.Require(attach,"Packed item attach transform unavailable.");
         var root = new GameObject("MiniatureShip"); root.transform.SetParent(attach,false);
         var copies=new TransformCopies{transforms=new Dictionary<Transform,Transform>{[boat.transform]=root.transform}};
-        var meshes=new List<MeshRenderer>(); bool hasHull=false,hasMast=false,hasSail=false;
+        var renderers=new List<MeshRenderer>(); bool hasHull=false,hasMast=false,hasSail=false;
         foreach(var renderer in boat.GetComponentsInChildren<Renderer>(true))
         {
             if(!(renderer is MeshRenderer || renderer is SkinnedMeshRenderer)) continue;
@@ -149,19 +148,19 @@ internal static class PackedShipVisual
             // on the real boat.
             var objectForMesh=CopyPath(renderer.transform,ref copies).gameObject; var filter=objectForMesh.AddComponent<MeshFilter>(); filter.sharedMesh=mesh;
             var output=objectForMesh.AddComponent<MeshRenderer>(); output.sharedMaterials=renderer.sharedMaterials; output.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off; output.receiveShadows=true; output.enabled=true;
-            meshes.Add(output); hasHull|=MiniatureShipParts.IsHull(path); hasMast|=MiniatureShipParts.IsMast(path); hasSail|=MiniatureShipParts.IsSail(path);
+            renderers.Add(output); hasHull|=MiniatureShipParts.IsHull(path); hasMast|=MiniatureShipParts.IsMast(path); hasSail|=MiniatureShipParts.IsSail(path);
         }
         InputAndFeedback.Require(hasHull&&hasMast&&hasSail,"Complete native boat geometry unavailable: "+boat.name+$" (hull={hasHull}, mast={hasMast}, sail={hasSail}).");
-        PortableShipsPlugin.Instance.LogInfo($"Packed miniature {boat.name}: hull, mast and sail included; {meshes.Count} mesh parts.");
+        PortableShipsPlugin.Instance.LogInfo($"Packed miniature {boat.name}: hull, mast and sail included; {renderers.Count} mesh parts.");
         var hasBounds=false; Bounds bounds=default;
-        foreach(var mesh in meshes)
+        foreach(var renderer in renderers)
         {
-            var local=mesh.GetComponent<MeshFilter>().sharedMesh.bounds;
+            var local=renderer.GetComponent<MeshFilter>().sharedMesh.bounds;
             // All 8 corners of each mesh's local bounds are moved into root space, which gives
             // tight overall bounds even when parts are rotated.
             for(int x=-1;x<=1;x+=2)for(int y=-1;y<=1;y+=2)for(int z=-1;z<=1;z+=2)
             {
-                var point=root.transform.InverseTransformPoint(mesh.transform.TransformPoint(local.center+Vector3.Scale(local.extents,new Vector3(x,y,z))));
+                var point=root.transform.InverseTransformPoint(renderer.transform.TransformPoint(local.center+Vector3.Scale(local.extents,new Vector3(x,y,z))));
                 if(!hasBounds){ bounds=new Bounds(point,Vector3.zero); hasBounds=true; } else bounds.Encapsulate(point);
             }
         }

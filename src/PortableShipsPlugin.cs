@@ -48,11 +48,11 @@ namespace PortableShips
         {
             // Beastbinding state is published every frame whenever a local player exists, even
             // while actions are blocked below.
-            var p = Player.m_localPlayer; if (p) Beastbinding.Publish(p);
-            if (!p || !InputAndFeedback.CanAct(p)) return;
+            var player = Player.m_localPlayer; if (player) Beastbinding.Publish(player);
+            if (!player || !InputAndFeedback.CanAct(player)) return;
             // An aimed tamed animal takes priority; only when none is found does the key try to
             // pack a ship.
-            if (PackKey.Value.IsDown()) Run(() => { Character animal = AnimalPackingService.AimedAnimal(p); if (animal) AnimalCast.BeginPacking(p, animal); else ShipCast.BeginPacking(p); });
+            if (PackKey.Value.IsDown()) Run(() => { Character animal = AnimalPackingService.AimedAnimal(player); if (animal) AnimalCast.BeginPacking(player, animal); else ShipCast.BeginPacking(player); });
         }
         internal void Run(Action action, bool ignoreCooldown = false)
         {

@@ -144,7 +144,7 @@ internal static class ShipCast
                 {
                     // While water placement fails, the countdown is held at zero and any shown
                     // marker is cleared. The attempt is abandoned after 8 real seconds of
-                    // continuous failure. A successful placement resets the timer (see line 148).
+                    // continuous failure. A successful placement resets the timer.
                     if (loadingSince < 0) loadingSince = Time.realtimeSinceStartup;
                     InputAndFeedback.Require(Time.realtimeSinceStartup - loadingSince < 8f,
                         "Water terrain is taking too long to load. Aim at nearer water and try again; your packed ship is unchanged.");

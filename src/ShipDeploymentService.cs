@@ -34,7 +34,7 @@ namespace PortableShips
         }
         internal static Vector3 Deploy(Player player,Inventory source,ItemDrop.ItemData item,bool validateOnly=false)
         {
-            PortableShipsPlugin p=PortableShipsPlugin.Instance;
+            PortableShipsPlugin plugin=PortableShipsPlugin.Instance;
             // The item must sit in the player's own inventory, because Complete later removes it
             // from that same inventory.
             Inventory inv=player.GetInventory();InputAndFeedback.Require((source==null||source==inv)&&inv.ContainsItem(item),"Move the packed ship to your own hotbar first.");
@@ -61,7 +61,7 @@ namespace PortableShips
             for(int pass=0;pass<3;pass++){float distance=(liquid-ray.origin.y)/ray.direction.y;InputAndFeedback.Require(distance>0f&&distance<100f,"Aim at water closer to you.");point=ray.GetPoint(distance);liquid=Floating.GetLiquidLevel(point,0f,LiquidType.Water);InputAndFeedback.Require(liquid>-9999f,"Aim at water, not land.");}
             // The ward check uses the ship's half-length along z as its radius, so a hull cannot
             // overhang protected ground.
-            point.y=liquid;InputAndFeedback.Require(Vector3.Distance(player.transform.position,point)<=p.DeployDistance.Value,"Aim at water closer to you.");InputAndFeedback.Require(PrivateArea.CheckAccess(point,type.HalfSize.z,true,false),"A ward prevents deployment here.");
+            point.y=liquid;InputAndFeedback.Require(Vector3.Distance(player.transform.position,point)<=plugin.DeployDistance.Value,"Aim at water closer to you.");InputAndFeedback.Require(PrivateArea.CheckAccess(point,type.HalfSize.z,true,false),"A ward prevents deployment here.");
             // Heading follows where the player looks, flattened onto the horizontal plane, and
             // falls back to body facing and then world forward when that projection is degenerate.
             Vector3 forward=Vector3.ProjectOnPlane(player.GetLookDir(),Vector3.up);
@@ -76,23 +76,23 @@ namespace PortableShips
             if(validateOnly)return point;
             // Upgrades are read before the item is marked deploying, so a read failure leaves the
             // item untouched.
-            UpgradePayload built=LongshipUpgradesCompatibility.Read(item,type);string tx=TransactionJournal.NewId();
+            UpgradePayload upgrades=LongshipUpgradesCompatibility.Read(item,type);string tx=TransactionJournal.NewId();
             // The prior transaction id is recorded so a chain of interrupted attempts can be
             // traced in the journal.
             TransactionJournal.Write(tx,"deploy-intent",$"player={player.GetPlayerID()} ship={type.Prefab} position={point} prior={item.m_customData["PortableShips.Transaction"]}");
-            p.Busy=true;item.m_customData["PortableShips.State"]="deploying";item.m_customData["PortableShips.Transaction"]=tx;
+            plugin.Busy=true;item.m_customData["PortableShips.State"]="deploying";item.m_customData["PortableShips.Transaction"]=tx;
             try{
                 inv.m_onChanged?.Invoke();
                 // All saved state is written to the ZDO before the object exists, so Awake sees
                 // the restored values. Health becomes the restored maximum times the saved
                 // fraction; for example, 1000 max and 0.5 gives 500.
-                ZDO zdo=ZDOMan.instance.CreateNewZDO(point+Vector3.up*.3f,type.Prefab.GetStableHashCode());zdo.SetPrefab(type.Prefab.GetStableHashCode());zdo.SetRotation(rotation);ZNetView pv=prefab.GetComponent<ZNetView>();zdo.Persistent=pv.m_persistent;zdo.SetType(pv.m_type);zdo.SetDistant(pv.m_distant);zdo.Set("PortableShips.Transaction","deploy:"+tx);zdo.Set("PortableShips.SkidbladnirBoon",item.m_customData.TryGetValue("PortableShips.SkidbladnirBoon",out string boon)&&boon=="1");ShipNaming.Restore(zdo,item);WindHorn.Restore(zdo,item);ShipPortal.Restore(zdo,item);if(built!=null)LongshipUpgradesCompatibility.RestoreBeforeAwake(built,zdo);float restored=HullReinforcement.Restore(zdo,item,type.Prefab,built!=null&&(zdo.GetBool("HealthUpgraded",false)||zdo.GetBool("AshlandsUpgraded",false))?built.MaxHealth:0);if(zdo.GetInt("PortableShips.HullReinforcement",0)==0)restored=built!=null?built.MaxHealth:prefab.GetComponent<WearNTear>().m_health;restored=ShipAddonAPI.Restore(zdo,item,restored);if(ShipAddonAPI.HasHealth(zdo))zdo.Set("PortableShips.HullAppliedMax",restored);zdo.Set(ZDOVars.s_health,restored*fraction);
+                ZDO zdo=ZDOMan.instance.CreateNewZDO(point+Vector3.up*.3f,type.Prefab.GetStableHashCode());zdo.SetPrefab(type.Prefab.GetStableHashCode());zdo.SetRotation(rotation);ZNetView template=prefab.GetComponent<ZNetView>();zdo.Persistent=template.m_persistent;zdo.SetType(template.m_type);zdo.SetDistant(template.m_distant);zdo.Set("PortableShips.Transaction","deploy:"+tx);zdo.Set("PortableShips.SkidbladnirBoon",item.m_customData.TryGetValue("PortableShips.SkidbladnirBoon",out string boon)&&boon=="1");ShipNaming.Restore(zdo,item);WindHorn.Restore(zdo,item);ShipPortal.Restore(zdo,item);if(upgrades!=null)LongshipUpgradesCompatibility.RestoreBeforeAwake(upgrades,zdo);float restored=HullReinforcement.Restore(zdo,item,type.Prefab,upgrades!=null&&(zdo.GetBool("HealthUpgraded",false)||zdo.GetBool("AshlandsUpgraded",false))?upgrades.MaxHealth:0);if(zdo.GetInt("PortableShips.HullReinforcement",0)==0)restored=upgrades!=null?upgrades.MaxHealth:prefab.GetComponent<WearNTear>().m_health;restored=ShipAddonAPI.Restore(zdo,item,restored);if(ShipAddonAPI.HasHealth(zdo))zdo.Set("PortableShips.HullAppliedMax",restored);zdo.Set(ZDOVars.s_health,restored*fraction);
                 // The init slot is always cleared, even if Instantiate throws, so later unrelated
                 // spawns do not adopt this ZDO.
-                ZNetView.m_useInitZDO=true;ZNetView.m_initZDO=zdo;GameObject internalSpawn;try{internalSpawn=UnityEngine.Object.Instantiate(prefab,zdo.GetPosition(),rotation);}finally{ZNetView.m_initZDO=null;ZNetView.m_useInitZDO=false;}
-                ZNetView view=internalSpawn.GetComponent<ZNetView>();InputAndFeedback.Require(view&&view.IsValid()&&view.IsOwner()&&view.GetZDO()==zdo&&internalSpawn.GetComponent<Ship>(),"Spawn could not be verified. Item quarantined; check journal before recovery.");
-                TransactionJournal.Write(tx,"ship-created",zdo.m_uid.ToString());p.StartCoroutine(Complete(player,inv,item,view,built,type,tx));
-            }catch{p.Busy=false;p.Error($"Transaction {tx} deployment interrupted. Do not refund automatically; inspect the journal and spawned ship first.");throw;}
+                ZNetView.m_useInitZDO=true;ZNetView.m_initZDO=zdo;GameObject spawned;try{spawned=UnityEngine.Object.Instantiate(prefab,zdo.GetPosition(),rotation);}finally{ZNetView.m_initZDO=null;ZNetView.m_useInitZDO=false;}
+                ZNetView view=spawned.GetComponent<ZNetView>();InputAndFeedback.Require(view&&view.IsValid()&&view.IsOwner()&&view.GetZDO()==zdo&&spawned.GetComponent<Ship>(),"Spawn could not be verified. Item quarantined; check journal before recovery.");
+                TransactionJournal.Write(tx,"ship-created",zdo.m_uid.ToString());plugin.StartCoroutine(Complete(player,inv,item,view,upgrades,type,tx));
+            }catch{plugin.Busy=false;plugin.Error($"Transaction {tx} deployment interrupted. Do not refund automatically; inspect the journal and spawned ship first.");throw;}
             return point;
         }
         /// <summary>
@@ -102,7 +102,7 @@ namespace PortableShips
         internal static IEnumerator Complete(Player player,Inventory inventory,ItemDrop.ItemData item,ZNetView view,UpgradePayload upgrades,ShipType type,string tx)
         {
             yield return null;yield return new WaitForFixedUpdate();yield return null;
-            PortableShipsPlugin p=PortableShipsPlugin.Instance;
+            PortableShipsPlugin plugin=PortableShipsPlugin.Instance;
             try{
                 InputAndFeedback.Require(player&&Player.m_localPlayer==player&&ZNetScene.instance&&view&&view.IsValid()&&view.IsOwner(),"Deployment interrupted; keep the pending item and check the journal.");
                 Ship spawnedShip=view.GetComponent<Ship>();ShipType spawnedType=ShipIdentification.FromShip(spawnedShip);InputAndFeedback.Require(DeploymentRecoveryPolicy.Matches(item.m_customData,item.m_stack,type.Prefab,spawnedType?.Prefab??"",view.GetZDO().GetString("PortableShips.Transaction","")),"Deployment identity changed; item retained.");
@@ -115,8 +115,8 @@ namespace PortableShips
                 // The item is consumed only after every check passes, and clearing the ZDO
                 // transaction marks the ship as committed.
                 InputAndFeedback.Require(inventory.ContainsItem(item)&&inventory.RemoveItem(item),"Cannot consume the reserved item; ship locked and item quarantined. Check journal.");view.GetZDO().Set("PortableShips.Transaction", "");TransactionJournal.Write(tx,"deploy-commit",view.GetZDO().m_uid.ToString());InputAndFeedback.Say($"{type.Label} deployed{(upgrades==null? "." : " with upgrades restored.")}");
-            }catch(Exception ex){p.Error($"Transaction {tx}: {ex}");InputAndFeedback.Say($"{ex.Message} Aim at the spawned hull with its item in your inventory and run portableships_recover.");}
-            finally{p.Busy=false;}
+            }catch(Exception ex){plugin.Error($"Transaction {tx}: {ex}");InputAndFeedback.Say($"{ex.Message} Aim at the spawned hull with its item in your inventory and run portableships_recover.");}
+            finally{plugin.Busy=false;}
         }
         private sealed class TerrainPendingException:InvalidOperationException{}
     }

@@ -110,12 +110,12 @@ internal sealed class ShipNaming : MonoBehaviour, TextReceiver
     }
     private static GameObject SignPrefab()
     {
-        GameObject ret = PrefabManager.Instance.GetPrefab("sign");
-        MeshFilter board = ret ? ret.GetComponentInChildren<MeshFilter>(true) : null;
+        GameObject sign = PrefabManager.Instance.GetPrefab("sign");
+        MeshFilter boardMesh = sign ? sign.GetComponentInChildren<MeshFilter>(true) : null;
         // The board mesh must be readable because its vertices are read at runtime; a missing
         // piece fails here with one message instead of partway through.
-        InputAndFeedback.Require(ret && ret.GetComponentInChildren<TMPro.TMP_Text>(true) && board && board.sharedMesh && board.sharedMesh.isReadable && board.GetComponent<MeshRenderer>(), "Vanilla wooden sign assets unavailable.");
-        return ret;
+        InputAndFeedback.Require(sign && sign.GetComponentInChildren<TMPro.TMP_Text>(true) && boardMesh && boardMesh.sharedMesh && boardMesh.sharedMesh.isReadable && boardMesh.GetComponent<MeshRenderer>(), "Vanilla wooden sign assets unavailable.");
+        return sign;
     }
     internal bool HasPlate => view && view.IsValid() && Installed(view.GetZDO());
     internal string CurrentName => view && view.IsValid() ? Name(view.GetZDO()) : "";
@@ -171,7 +171,7 @@ internal sealed class ShipNaming : MonoBehaviour, TextReceiver
         catch { PortableShipsPlugin.Instance.Error("Nameplate transaction " + token + " interrupted; lock retained for manual recovery."); throw; }
     }
 
-    internal void Edit() => TextInput.instance.RequestText(this, "Ship name", 128);
+    internal void Edit() => TextInput.instance.RequestText(this, "Ship name", ShipNameRules.Limit);
 
     public string GetText() => CurrentName;
     public void SetText(string text) => Submit(text);

@@ -429,14 +429,14 @@ namespace PortableShips
             TransactionJournal.Write(tx, "pack-intent", $"player={player.GetPlayerID()} ship={type.Prefab} zdo={view.GetZDO().m_uid} position={ship.transform.position}");
 
             plugin.Busy = true;
-            bool reserved = false;
+            bool marked = false;
             try
             {
                 // The item goes into the inventory before the transaction marker is set on the
-                // ship. The reserved flag records whether that marker exists yet.
+                // ship. The marked flag records whether that marker exists yet.
                 InputAndFeedback.Require(inventory.AddItem(item) && inventory.ContainsItem(item), "Unable to reserve an inventory slot.");
                 view.GetZDO().Set("PortableShips.Transaction", tx);
-                reserved = true;
+                marked = true;
                 ShipCargoDropService.Drop(containers, ship, view, tx);
                 // Draining the cargo can take time, so ownership and the reserved item are checked
                 // again before the delete.
@@ -455,7 +455,7 @@ namespace PortableShips
                 plugin.Busy = false;
                 // The item is removed only if the marker was never set. Once the ship is marked,
                 // the item is kept as the pending half of the transaction.
-                if (!reserved) inventory.RemoveItem(item);
+                if (!marked) inventory.RemoveItem(item);
                 else plugin.Error("Transaction " + tx + " interrupted. Pending item and ship lock retained; inspect journal and cargo before recovery.");
                 // The exception is rethrown so the caller still reports the failure.
                 throw;

@@ -16,9 +16,9 @@ internal sealed class ShipPortalArrival : MonoBehaviour
         AccessTools.FieldRefAccess<Player, float>("m_teleportCooldown");
     private static readonly AccessTools.FieldRef<Player, bool> Teleporting =
         AccessTools.FieldRefAccess<Player, bool>("m_teleporting");
-    private static readonly AccessTools.FieldRef<Player, Vector3> Target =
+    private static readonly AccessTools.FieldRef<Player, Vector3> TargetPosition =
         AccessTools.FieldRefAccess<Player, Vector3>("m_teleportTargetPos");
-    private static readonly AccessTools.FieldRef<Player, Quaternion> Rotation =
+    private static readonly AccessTools.FieldRef<Player, Quaternion> TargetRotation =
         AccessTools.FieldRefAccess<Player, Quaternion>("m_teleportTargetRot");
     private static readonly AccessTools.FieldRef<Player, float> MaxAir =
         AccessTools.FieldRefAccess<Player, float>("m_maxAirAltitude");
@@ -116,19 +116,19 @@ internal sealed class ShipPortalArrival : MonoBehaviour
             };
             // When the player is not on a ship, the source portal's own ship is used, so a return
             // lands relative to that hull.
-            Ship standingOnShip = player.GetStandingOnShip();
-            if (!standingOnShip && ShipPortalPrefabs.IsPortal(endpoint))
+            Ship sourceShip = player.GetStandingOnShip();
+            if (!sourceShip && ShipPortalPrefabs.IsPortal(endpoint))
             {
                 GameObject hostShip = ZNetScene.instance.FindInstance(endpoint.GetZDOID(ShipPortalNetwork.Parent));
-                standingOnShip = hostShip ? hostShip.GetComponent<Ship>() : null;
+                sourceShip = hostShip ? hostShip.GetComponent<Ship>() : null;
             }
-            if (standingOnShip)
+            if (sourceShip)
             {
-                journey.SourceShip = standingOnShip.GetComponent<ZNetView>().GetZDO().m_uid;
-                journey.OriginLocal = standingOnShip.transform.InverseTransformPoint(player.transform.position);
+                journey.SourceShip = sourceShip.GetComponent<ZNetView>().GetZDO().m_uid;
+                journey.OriginLocal = sourceShip.transform.InverseTransformPoint(player.transform.position);
                 // The ship-local offset and rotation let Return follow a ship that moved during
                 // the trip.
-                journey.OriginRelativeRotation = Quaternion.Inverse(standingOnShip.transform.rotation) * player.transform.rotation;
+                journey.OriginRelativeRotation = Quaternion.Inverse(sourceShip.transform.rotation) * player.transform.rotation;
             }
             candidate = journey;
             return true;
@@ -300,10 +300,10 @@ internal sealed class ShipPortalArrival : MonoBehaviour
             // The provisional target is the anchor plus (0, 0.25, 1.8) in the ship frame. For
             // example, an unrotated ship at (100, 30, 0) with anchor (0, 2, -3) gives (100, 32.25,
             // -1.2).
-            Target(player) = parent.GetPosition()
+            TargetPosition(player) = parent.GetPosition()
                 + shipRotation * (parent.GetVec3("PortableShips.PortalAnchor", ShipPortal.DefaultAnchor)
                     + new Vector3(0f, 0.25f, 1.8f));
-            Rotation(player) = Quaternion.LookRotation(
+            TargetRotation(player) = Quaternion.LookRotation(
                 Vector3.ProjectOnPlane(shipRotation * Vector3.forward, Vector3.up).normalized,
                 Vector3.up);
         }
@@ -321,8 +321,8 @@ internal sealed class ShipPortalArrival : MonoBehaviour
         GameObject ship = ZNetScene.instance.FindInstance(active.Parent);
         Ship destinationShip = ship ? ship.GetComponent<Ship>() : null;
         bool settled = false;
-        Vector3 point = Target(player);
-        Quaternion destinationRotation = Rotation(player);
+        Vector3 point = TargetPosition(player);
+        Quaternion destinationRotation = TargetRotation(player);
         if (destinationShip && parent != null)
         {
             Vector3 anchor = parent.GetVec3("PortableShips.PortalAnchor",
@@ -354,21 +354,21 @@ internal sealed class ShipPortalArrival : MonoBehaviour
                         point + Vector3.up * 1.6f, 0.35f, solids,
                     QueryTriggerInteraction.Ignore)
                     .Any(c => c.GetComponentInParent<Player>() != player);
-                Target(player) = point;
-                Rotation(player) = destinationRotation;
+                TargetPosition(player) = point;
+                TargetRotation(player) = destinationRotation;
             }
         }
 
         // The player is pinned to the target every frame, so they ride along while the ship
         // streams in.
-        player.transform.SetPositionAndRotation(Target(player), Rotation(player));
+        player.transform.SetPositionAndRotation(TargetPosition(player), TargetRotation(player));
         Rigidbody body = player.GetComponent<Rigidbody>();
         if (body)
         {
             body.linearVelocity = Vector3.zero;
         }
         MaxAir(player) = player.transform.position.y;
-        player.SetLookDir(Rotation(player) * Vector3.forward);
+        player.SetLookDir(TargetRotation(player) * Vector3.forward);
         EnvMan.instance.ForceInstantEnvironmentSwitch();
         if (elapsed >= 8f && settled)
         {

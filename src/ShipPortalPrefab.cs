@@ -202,13 +202,13 @@ namespace PortableShips
             // portal colliders would push against the hull.
             if (ship != ignoredShip)
             {
-                foreach (Collider drakkarCollider in colliders)
+                foreach (Collider portalCollider in colliders)
                 {
                     foreach (Collider shipCollider in ship.GetComponentsInChildren<Collider>(true))
                     {
-                        if (drakkarCollider && shipCollider)
+                        if (portalCollider && shipCollider)
                         {
-                            Physics.IgnoreCollision(drakkarCollider, shipCollider, true);
+                            Physics.IgnoreCollision(portalCollider, shipCollider, true);
                         }
                     }
                 }
